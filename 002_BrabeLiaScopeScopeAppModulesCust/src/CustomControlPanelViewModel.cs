@@ -1,0 +1,424 @@
+using BrabeLia.Scope.Common;
+using BrabeLia.Scope.ScopeApp.Common.Models;
+using BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.Models;
+using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.Threading;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Dynamic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Threading;
+
+namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
+{
+    public class CustomControlPanelViewModel : DynamicObject, INotifyPropertyChanged, IDisposable
+    {
+        IScopeAppHost host;
+        Timer readTimer;
+        Timer writeTimer;
+
+        int readTimerLock;
+        int writeTimerLock;
+
+        private readonly object casheDictionaryLock = new object();
+        private Dictionary<string, Cashe> casheDictionary = new Dictionary<string, Cashe>();
+
+        #region constructors
+
+        public CustomControlPanelViewModel(IScopeAppHost host)
+        {
+            this.host = host;
+
+            host.Connected += host_Connected;
+            host.Disconnected += host_Disconnected;
+            host.ProjectChanged += host_ProjectChanged;
+
+            writeTimer  = new Timer(WriteTimerCallback);
+            readTimer   = new Timer(ReadTimerCallback);
+
+            UpdateCollection();
+            StartWriteTimer();
+            StartReadTimer();
+        }
+
+        #endregion constructors
+
+        #region methods
+
+        #region host events
+
+        void host_Connected(object sender, EventArgs e)
+        {
+            // Host events may arrive off the UI thread. Collection updates and command state
+            // change on the UI thread.
+            DispatcherHelper.CheckBeginInvokeOnUI(() =>
+            {
+                UpdateCollection();
+                // CanWrite depends on IsConnected, so the command must re-evaluate on each
+                // connection change.
+                WriteCommand.RaiseCanExecuteChanged();
+            });
+        }
+
+        void host_Disconnected(object sender, EventArgs e)
+        {
+            DispatcherHelper.CheckBeginInvokeOnUI(() =>
+            {
+                WriteCommand.RaiseCanExecuteChanged();
+            });
+        }
+
+        void host_ProjectChanged(object sender, EventArgs e)
+        {
+            DispatcherHelper.CheckBeginInvokeOnUI(() =>
+            {
+                UpdateCollection();
+            });
+        }
+
+        #endregion host events
+
+        private void UpdateCollection()
+        {
+            // Caches survive only when their variable info is unchanged. Others are dropped and
+            // recreated on first access.
+            var newDictionary = new Dictionary<string, Cashe>(host.CommonSettings.VariableInfos.Count);
+            foreach (var info in host.CommonSettings.VariableInfos)
+            {
+                Cashe oldCashe;
+
+                if (casheDictionary.TryGetValue(info.Name, out oldCashe) &&
+                    info == oldCashe.Info)
+                {
+                    newDictionary[info.Name] = oldCashe;
+                }
+            }
+
+            lock (casheDictionaryLock)
+            {
+                casheDictionary = newDictionary;
+            }
+
+            // Every name is raised so bindings re-query values after the variable set changes.
+            foreach (var info in host.CommonSettings.VariableInfos)
+            {
+                RaisePropertyChanged(info.Name);
+            }
+        }
+
+        private void StartReadTimer()
+        {
+            readTimer.Change(0, 1000);
+        }
+
+        private void StopReadTimer()
+        {
+            readTimer.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+
+        private void StartWriteTimer()
+        {
+            writeTimer.Change(0, 100);
+        }
+
+        private void StopWriteTimer()
+        {
+            writeTimer.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+
+        private void ReadTimerCallback(object stateInfo)
+        {
+            // Timer callbacks run on pool threads and can overlap if a pass outlasts the period,
+            // so a pass that finds another still running returns at once.
+            if (Interlocked.CompareExchange(ref readTimerLock, 1, 0) != 0)
+                return;
+
+            Cashe[] localCollection;
+            lock (casheDictionaryLock)
+                localCollection = casheDictionary.Select(p => p.Value).Where(c => c.ToBeUpdated).ToArray();
+
+            foreach (var cashe in localCollection)
+            {
+                if (!host.IsConnected)
+                    break;
+
+                var info = cashe.Info;
+
+                object newValue = null;
+                try
+                {
+                    // Scaled values become a double in displayed units, e.g. raw 250 with Scale 10
+                    // shows as 25.0. Unscaled values keep the variable's own type.
+                    if (info.Scale != 1)
+                        newValue = host.ScopeBox.ReadValue(info.Address, info.ActualType) / info.Scale;
+                    else
+                        newValue = host.ScopeBox.ReadValueAsObject(info.Address, info.ActualType);
+                }
+                catch
+                {
+                }
+
+                // A null here means the read threw. The old value stays, and unchanged values
+                // raise no notification.
+                if (newValue != null && !Equals(cashe.Value, newValue))
+                {
+                    cashe.Value = newValue;
+                    // The flag clears only after a change. The binding re-reads through
+                    // TryGetMember after the notification, which sets it again, so shown variables
+                    // keep being polled.
+                    cashe.ToBeUpdated = false;
+
+                    DispatcherHelper.UIDispatcher.BeginInvoke(new Action(() => { RaisePropertyChanged(info.Name); }));
+                }
+            }
+
+            readTimerLock = 0;
+        }
+
+        private void WriteTimerCallback(object stateInfo)
+        {
+            // Same overlap guard as the read pass.
+            if (Interlocked.CompareExchange(ref writeTimerLock, 1, 0) != 0)
+                return;
+
+            Cashe[] localCollection;
+            lock (casheDictionaryLock)
+                localCollection = casheDictionary.Select(p => p.Value).Where(c => c.PendingValue != null).ToArray();
+
+            foreach (var cashe in localCollection)
+            {
+                var pendingValue = cashe.PendingValue;
+
+                // Only the latest value entered since the last 100 ms tick is written.
+                cashe.PendingValue = null;
+
+                if (!host.IsConnected)
+                    break;
+
+                var info = cashe.Info;
+
+                var targetValue = Convert.ToDouble(pendingValue);
+
+                // Clamp in displayed units before scaling, e.g. Min 0, Max 100, Scale 10: 123.4
+                // becomes 100, then 1000 on the device.
+                targetValue = Math.Min(Math.Max(targetValue, info.MinValue), info.MaxValue);
+
+                targetValue *= info.Scale;
+                targetValue = ScopeDataTypeExtensions.Round(info.ActualType, targetValue);
+
+                object actualValue = null;
+                try
+                {
+                    host.ScopeBox.WriteValue(info.Address, targetValue, info.ActualType);
+
+                    // The shown value is the rounded value that was written, back in displayed
+                    // units. With Scale 10, 2.34 becomes 23.4, and if rounding for the type gives
+                    // 23, the view shows 2.3.
+                    actualValue = info.Scale != 1
+                        ? targetValue / info.Scale
+                        : Convert.ChangeType(targetValue, info.ActualType.Type());
+                }
+                catch { }
+
+                if (actualValue != null && !Equals(cashe.Value, actualValue))
+                {
+                    cashe.Value = actualValue;
+
+                    DispatcherHelper.UIDispatcher.BeginInvoke(new Action(() => { RaisePropertyChanged(info.Name); }));
+                }
+            }
+
+            writeTimerLock = 0;
+        }
+
+        #region dynamic
+
+        public override bool TryGetMember(GetMemberBinder binder, out object result)
+        {
+            string propertyName = binder.Name;
+
+            var info = host.CommonSettings.VariableInfos.FirstOrDefault(i => i.Name == propertyName);
+
+            // Returning false makes the binding fail for unknown or unreadable names.
+            if (info == null || !info.Readable)
+            {
+                result = null;
+                return false;
+            }
+
+            var cashe = EnsureGetCashe(info);
+
+            result = cashe.Value;
+            // Marks the variable as shown so the read timer polls it.
+            cashe.ToBeUpdated = true;
+
+            return true;
+        }
+
+        public override bool TrySetMember(SetMemberBinder binder, object value)
+        {
+            return TrySetMember(binder.Name, value);
+        }
+
+        private bool TrySetMember(string propertyName, object value)
+        {
+            var info = host.CommonSettings.VariableInfos.FirstOrDefault(i => i.Name == propertyName);
+
+            if (info == null || !info.Writable)
+            {
+                return false;
+            }
+
+            double parsedValue;
+
+            try
+            {
+                // Strings are parsed with the current culture. Values that cannot convert queue
+                // nothing and report failure.
+                parsedValue = Convert.ToDouble(value);
+            }
+            catch
+            {
+                return false;
+            }
+
+            var cashe = EnsureGetCashe(info);
+
+            // The write is deferred to the write timer, and a later entry before the tick replaces
+            // this one.
+            cashe.PendingValue = parsedValue;
+
+            return true;
+        }
+
+        private Cashe EnsureGetCashe(ScopeExtendedVariableInfo info)
+        {
+            Cashe cashe;
+            
+
+            // The lock is taken only on a miss, and the key is checked again inside it.
+            if (!casheDictionary.TryGetValue(info.Name, out cashe))
+            {
+                lock (casheDictionaryLock)
+                {
+                    if (!casheDictionary.TryGetValue(info.Name, out cashe))
+                    {
+                        cashe = new Cashe { Info = info };
+                        casheDictionary[info.Name] = cashe;
+                    }
+                }
+            }
+
+            return cashe;
+        }
+
+        private class Cashe
+        {
+            public ScopeExtendedVariableInfo Info { get; set; }
+
+            public object Value { get; set; }
+            public bool ToBeUpdated { get; set; }
+            public object PendingValue { get; set; }
+        }
+
+        #endregion
+
+        RelayCommand<string> writeCommand;
+        public RelayCommand<string> WriteCommand
+        {
+            get
+            {
+                return writeCommand ?? (writeCommand = new RelayCommand<string>(Write, CanWrite));
+            }
+        }
+
+        private void Write(string args)
+        {
+            // Expects "name=value;name=value". Segments without exactly one '=', such as empty
+            // trailing ones, are ignored.
+            var splitted = args.Split(';');
+            foreach (var subArg in splitted)
+            {
+                var splittedAssignment = subArg.Split('=');
+                if (splittedAssignment.Length == 2)
+                {
+                    TrySetMember(splittedAssignment[0].Trim(), splittedAssignment[1]);
+                }
+            }
+        }
+
+        private bool CanWrite(string args)
+        {
+            return host.IsConnected;
+        }
+
+        #region IDisposable
+
+        ~CustomControlPanelViewModel()
+        {
+            Dispose(false);
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        bool isDisposed;
+        public bool IsDisposed
+        {
+            get { return isDisposed; }
+            private set { isDisposed = value; }
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            // Repeated Dispose calls do nothing.
+            if (IsDisposed) return;
+
+            if (disposing)
+            {
+                readTimer.Dispose();
+                writeTimer.Dispose();
+
+                host.Connected -= host_Connected;
+                host.Disconnected -= host_Disconnected;
+                host.ProjectChanged -= host_ProjectChanged;
+            }
+
+            IsDisposed = true;
+        }
+
+        #endregion IDisposable
+
+        #region INotifyPropertyChanged
+
+        public event PropertyChangedEventHandler PropertyChanged;
+        protected void RaisePropertyChanged([System.Runtime.CompilerServices.CallerMemberName]string propertyName = null)
+        {
+            var handler = PropertyChanged;
+            if (handler != null)
+            {
+                handler(this, new PropertyChangedEventArgs(propertyName));
+            }
+        }
+
+        public bool Set<T>(ref T storage, T value, [System.Runtime.CompilerServices.CallerMemberName]string propertyName = null)
+        {
+            // Returns false and raises nothing when the value is unchanged.
+            if (Equals(storage, value))
+                return false;
+
+            storage = value;
+            RaisePropertyChanged(propertyName);
+            return true;
+        }
+
+        #endregion INotifyPropertyChanged
+
+        #endregion methods
+    }
+}
