@@ -1,6 +1,5 @@
 using BrabeLia.Scope.Common;
 using BrabeLia.Scope.ScopeApp.Common.Models;
-using BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.Models;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Threading;
 using System;

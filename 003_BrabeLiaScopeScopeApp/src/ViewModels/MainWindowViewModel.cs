@@ -6,7 +6,7 @@ using BrabeLia.Scope.ScopeApp.Models;
 using BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels;
 using BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 using System.IO;
 using System.Threading;

@@ -187,13 +187,10 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Controls
         /// <param name="rc">
         ///     The rendering context.
         /// </param>
-        /// <param name="model">
-        ///     The model that is the parent of this series.
-        /// </param>
-        public override void Render(IRenderContext rc, PlotModel model)
+        public override void Render(IRenderContext rc)
         {
             UpdatePoints();
-            base.Render(rc, model);
+            base.Render(rc);
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using BrabeLia.Scope.Devices;
+using ScopeBox = BrabeLia.Scope.Devices.ScopeBox;
 using System.Xml.Serialization;
 
 namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models

@@ -2,7 +2,6 @@ using BrabeLia.Scope.Common;
 using BrabeLia.Scope.Devices.ScopeBox;
 using BrabeLia.Scope.ScopeApp.Common;
 using BrabeLia.Scope.ScopeApp.Common.Models;
-using BrabeLia.Scope.ScopeApp.Common.ViewModels;
 using BrabeLia.Scope.ScopeApp.Modules.Scope.Models;
 using BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft;
 using BrabeLia.Scope.ScopeApp.Modules.Scope.Models.MathChannel;

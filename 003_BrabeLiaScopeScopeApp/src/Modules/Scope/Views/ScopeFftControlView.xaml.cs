@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
-using BrabeLia.Scope.ScopeApp.Modules.Scope.Views.Converters;
 
 namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Views
 {

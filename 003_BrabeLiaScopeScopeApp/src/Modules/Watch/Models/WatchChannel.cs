@@ -92,7 +92,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.Models
                             IsSelectedToWrite = false;
                         }
                         // IEEE754 values are forced to decimal display.
-                        if (VariableInfo.ActualType == ScopeDataType.IEEE754)
+                        if (VariableInfo.ActualType == ScopeDataType.Float)
                         {
                             Format = WatchValueFormat.Decimal;
                         }

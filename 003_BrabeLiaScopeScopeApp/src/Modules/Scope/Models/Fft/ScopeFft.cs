@@ -120,7 +120,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
         {
             switch (model.Settings.Fft.HorizontalScope)
             {
-                case ScopeFftHorizontalScope.Full: // No clip
+                case ScopeFftHorizontalScope.All: // No clip
                 default:
                     if (((dataCount & 1) != 0) && dataCount > 1)
                     {
@@ -253,7 +253,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
                 case ScopeFftVerticalScale.DecibelRms:
                     // A zero magnitude gives negative infinity.
                     return v => 20 * Math.Log10(v); // 20 * log10(v)
-                case ScopeFftVerticalScale.LinearMagnitude:
+                case ScopeFftVerticalScale.Rms:
                 default:
                     return v => (v); // v = Vpeak
             }

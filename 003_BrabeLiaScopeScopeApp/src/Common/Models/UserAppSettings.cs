@@ -1,19 +1,20 @@
 #region using
 
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
 
 using BrabeLia.Scope.ScopeApp.Helpers;
-using BrabeLia.Scope.ScopeApp.Models.Scope;
 
 #endregion
 
-namespace BrabeLia.Scope.ScopeApp.Models.Host
+namespace BrabeLia.Scope.ScopeApp.Common.Models
 {
 	#region UserAppSettings
 
-	public class UserAppSettings
+	public class UserAppSettings : ISettingsAccessor
 	{
 		#region Location
 
@@ -35,7 +36,16 @@ namespace BrabeLia.Scope.ScopeApp.Models.Host
 		#region Public Properties
 
 		public string ProjectFile { get; set; }
-		public ScopeUserAppSettings Scope { get; set; }
+
+		/// <summary>
+		/// Per-user settings of the modules; entries deserialize only if their types appear in
+		/// ModuleSettingsTypes.
+		/// </summary>
+		[XmlArray(IsNullable = true)]
+		[XmlArrayItem("ModuleSettings")]
+		public List<object> Modules;
+
+		public static Type[] ModuleSettingsTypes { get; set; } = new Type[] { };
 
 		#endregion
 
@@ -44,7 +54,26 @@ namespace BrabeLia.Scope.ScopeApp.Models.Host
 		public UserAppSettings()
 		{
 			ProjectFile = string.Empty;
-			Scope = new();
+		}
+
+		public T GetSettings<T>() where T : class
+		{
+			return Modules?.FirstOrDefault(m => m is T) as T;
+		}
+
+		public void SetSettings<T>(T settings) where T : class
+		{
+			Modules ??= new List<object>();
+
+			int index = Modules.FindIndex(m => m is T);
+			if (index >= 0)
+			{
+				Modules[index] = settings;
+			}
+			else
+			{
+				Modules.Add(settings);
+			}
 		}
 
 		#endregion
@@ -78,7 +107,7 @@ namespace BrabeLia.Scope.ScopeApp.Models.Host
 
 		public static void Save(string fileName, UserAppSettings setting)
 		{
-			XmlSerializer xs = new(typeof(UserAppSettings));
+			XmlSerializer xs = new(typeof(UserAppSettings), ModuleSettingsTypes);
 			using (StreamWriter writer = new(fileName))
 			{
 				xs.Serialize(writer, setting);
@@ -92,7 +121,7 @@ namespace BrabeLia.Scope.ScopeApp.Models.Host
 		public static UserAppSettings Load(string fileName)
 		{
 			UserAppSettings setting = new();
-			XmlSerializer xs = new(typeof(UserAppSettings));
+			XmlSerializer xs = new(typeof(UserAppSettings), ModuleSettingsTypes);
 			using (StreamReader reader = new(fileName))
 			{
 				setting = xs.Deserialize(reader) as UserAppSettings;

@@ -1,4 +1,4 @@
-namespace BrabeLia.Scope.ScopeApp.Models.Host
+namespace BrabeLia.Scope.ScopeApp.Common.Models
 {
     using System;
     using System.Xml.Serialization;

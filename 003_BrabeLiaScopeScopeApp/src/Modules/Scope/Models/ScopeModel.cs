@@ -4,21 +4,18 @@ using System.Linq;
 using System.Threading;
 using BrabeLia.Scope.Common;
 using BrabeLia.Scope.Devices.ScopeBox;
+using System.Threading.Tasks;
+using BrabeLia.Scope.ScopeApp.Common.Models;
 using BrabeLia.Scope.ScopeApp.Helpers;
-using BrabeLia.Scope.ScopeApp.Models.Host;
 using GalaSoft.MvvmLight;
-using System.IO;
-using System.Xml.Serialization;
-using System.Xml;
-using System.Globalization;
 
-namespace BrabeLia.Scope.ScopeApp.Models.Scope {
+namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
     /// <summary>
-    /// Captures on the thread that calls Run and publishes finished waveforms by swapping between
-    /// two buffers, so WaveData is never cleared while it is shown.
+    /// Captures on a worker thread that Run starts and publishes finished waveforms by swapping
+    /// between two buffers, so WaveData is never cleared while it is shown.
     /// </summary>
-    public class ScopeModel : ObservableObject, IGuest {
-        public IHost Host { get; set; }
+    public class ScopeModel : ObservableObject, IDisposable {
+        public IScopeAppHost Host { get; private set; }
 
         private bool isViewerMode;
         public bool IsViewerMode {
@@ -29,7 +26,7 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
         }
 
         public ScopeUserAppSettings UserAppSettings {
-            get { return Models.Host.UserAppSettings.Current.Scope; }
+            get { return ScopeUserAppSettings.Current; }
         }
 
         private ScopeSettings settings = new ScopeSettings();
@@ -99,15 +96,35 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
             }
         }
 
-        public ScopeModel(IHost host, ScopeSettings settings) {
+        /// <summary>
+        /// Index of the oldest sample in WaveData; a realtime run writes there and moves it on
+        /// round the record, a buffer capture keeps it at 0.
+        /// </summary>
+        private int waveDataRingIndex;
+        public int WaveDataRingIndex {
+            get { return waveDataRingIndex; }
+            private set {
+                Set(() => WaveDataRingIndex, ref waveDataRingIndex, value);
+            }
+        }
+
+        public ScopeModel(IScopeAppHost host) {
             WaveData = waveDataBuffer1;
             this.Host = host;
-            this.Settings = settings;
-            this.backupSettings = settings;
+            this.Settings = host.ProjectSettings.GetSettings<ScopeSettings>();
+            this.backupSettings = Settings;
+            BufferdSettings = Copy.DeepCopy(Settings);
 
             Host.Connected += Host_Connected;
             Host.Disconnected += Host_Disconnected;
-            Host.ProjectSettingsChanged += Host_ProjectSettingsChanged;
+            Host.ProjectChanged += Host_ProjectChanged;
+        }
+
+        public void Dispose() {
+            RequestStop();
+            Host.Connected -= Host_Connected;
+            Host.Disconnected -= Host_Disconnected;
+            Host.ProjectChanged -= Host_ProjectChanged;
         }
 
         private void Host_Connected(object sender, EventArgs e) {
@@ -119,15 +136,15 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
         private void Host_Disconnected(object sender, EventArgs e) {
         }
 
-        private void Host_ProjectSettingsChanged(object sender, ProjectSettingChangedEventArgs e) {
+        private void Host_ProjectChanged(object sender, EventArgs e) {
             // Stops any capture loop first so it does not keep running with the replaced settings.
             RequestStop();
 
-            backupSettings = e.ProjectSettings.Scope;
+            backupSettings = Host.ProjectSettings.GetSettings<ScopeSettings>();
             // In viewer mode only the backup is updated; the loaded capture stays on screen.
             if (IsViewerMode) return;
 
-            Settings = e.ProjectSettings.Scope;
+            Settings = backupSettings;
             if (Host.IsConnected) {
                 AdjustChannelCount();
             }
@@ -146,7 +163,8 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
         /// <summary>
         /// Makes user channel settings, project channels and both wave buffers match the device
         /// channel count. User settings grow first because new channels at index i take
-        /// UserAppSettings.Channels[i].
+        /// UserAppSettings.Channels[i]. Math channels follow the same count, each with its own
+        /// variable info, whose name is its formula.
         /// </summary>
         private void AdjustChannelCount() {
             int channels = Host.ScopeInfo.MaxWaveChannelCount;
@@ -158,6 +176,12 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
             }
             else if (Settings.Channels.Count < channels) {
                 Settings.Channels.AddRange(Enumerable.Range(Settings.Channels.Count, channels - Settings.Channels.Count).Select(i => new ScopeChannel(CommonSettings.EmptyVariableInfo) { UserAppSettings = UserAppSettings.Channels[i] }));
+            }
+            if (Settings.Math.Channels.Count > channels) {
+                Settings.Math.Channels.RemoveRange(channels, Settings.Math.Channels.Count - channels);
+            }
+            else if (Settings.Math.Channels.Count < channels) {
+                Settings.Math.Channels.AddRange(Enumerable.Range(0, channels - Settings.Math.Channels.Count).Select(_ => new ScopeChannel(new ScopeExtendedVariableInfo())));
             }
             if (waveDataBuffer1.Count > channels) {
                 waveDataBuffer1.RemoveRange(channels, waveDataBuffer1.Count - channels);
@@ -178,8 +202,9 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
         }
 
         /// <summary>
-        /// Blocks until stopped, disconnected, or a Single-mode capture finishes. Setting
-        /// isRequestedSetUp here applies Settings to the device on the first pass.
+        /// Starts the capture on a worker thread and returns; IsRunning stays true until it is
+        /// stopped, disconnected, or a Single-mode capture finishes. Setting isRequestedSetUp here
+        /// applies Settings to the device on the first pass.
         /// </summary>
         public void Run() {
             if (IsViewerMode) return;
@@ -188,9 +213,29 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
             isRequestedSetUp = true;
             IsRunning = true;
 
+            Task.Factory.StartNew(() => {
+                if (Settings.Time.Mode == ScopeTimeMode.Realtime) {
+                    RunRealtime();
+                }
+                else {
+                    RunBuffer();
+                }
+
+                // Clears pending requests so the next Run starts fresh.
+                isRequestedStop = false;
+                isRequestedSetUp = false;
+                IsRunning = false;
+                RunStatus = ScopeRunStatus.Stop;
+
+                GC.Collect();
+            }, TaskCreationOptions.LongRunning);
+        }
+
+        private void RunBuffer() {
             // Captures use this snapshot, so edits to Settings take effect only after
             // RequestSetUp.
             var bufferedSettings = Copy.DeepCopy(Settings);
+            WaveDataRingIndex = 0;
             while (true) {
                 try {
                     if (!Host.IsConnected) break;
@@ -223,10 +268,11 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
                         scopeStatus = Host.ScopeBox.GetScopeStatus();
 
                         RunStatus =
-                              scopeStatus == ScopeStatus.Ready     ? ScopeRunStatus.Running
-                            : scopeStatus == ScopeStatus.Measuring ? ScopeRunStatus.Transferring
-                            : scopeStatus == ScopeStatus.Error     ? ScopeRunStatus.Error
-                            :                                        RunStatus;
+                              scopeStatus == ScopeStatus.PreTrigger     ? ScopeRunStatus.PreTrigger
+                            : scopeStatus == ScopeStatus.WaitingTrigger ? ScopeRunStatus.WaitingTrigger
+                            : scopeStatus == ScopeStatus.PostTrigger    ? ScopeRunStatus.PostTrigger
+                            : scopeStatus == ScopeStatus.Error          ? ScopeRunStatus.Error
+                            :                                             RunStatus;
                     } while (scopeStatus != ScopeStatus.Measured);
 
                     if (isRequestedStop) break;
@@ -235,6 +281,9 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
                     RunStatus = ScopeRunStatus.Transferring;
 
                     var datas = new List<IEnumerable<double>>(bufferedSettings.Channels.Count);
+                    // The box holds the capturable channels in the slots SetScopeSetttings gave
+                    // them, counted over the capturable channels only.
+                    int slot = 0;
                     for (int i = 0; i < bufferedSettings.Channels.Count; i++) {
                         if (isRequestedStop || isRequestedSetUp) break;
 
@@ -243,7 +292,7 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
                         // Unreadable or unsupported channels get a NaN trace of full length, so
                         // channel order and row count stay aligned.
                         if (channel.VariableInfo.Readable && Host.CpuInfo.SupportedWaveDataTypes.Contains(channel.VariableInfo.ActualType)) {
-                            var waveData = Host.ScopeBox.GetScopeData(i, 0, bufferedSettings.Time.RecordLength);
+                            var waveData = Host.ScopeBox.GetScopeData(slot++, 0, bufferedSettings.Time.RecordLength);
                             // Lazy query; GetScopeData returns raw device values, divided by Scale
                             // here. It runs only when AddRange copies it below.
                             datas.Add(waveData.Select(v => v / channel.VariableInfo.Scale));
@@ -279,6 +328,10 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
                     }
                     WaveData = nextData;
 
+                    if (bufferedSettings.Save.AutoSave) {
+                        ScopeWaveData.Save(string.Empty, new ScopeWaveData(bufferedSettings, nextData));
+                    }
+
                     // Single trigger mode stops after one completed capture.
                     if (isRequestedStop || bufferedSettings.Trigger.Mode == TriggerMode.Single) break;
                 }
@@ -290,14 +343,64 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
                     isRequestedSetUp = true;
                 }
             }
+        }
 
-            // Clears pending requests so the next Run starts fresh.
-            isRequestedStop = false;
-            isRequestedSetUp = false;
-            IsRunning = false;
-            RunStatus = ScopeRunStatus.Stop;
+        /// <summary>
+        /// Every sampling period reads each channel's value and writes it at WaveDataRingIndex,
+        /// the oldest sample, then moves the index on round the record. A setup request starts a
+        /// new, empty record with the current Settings; each full round is published as WaveData.
+        /// </summary>
+        private void RunRealtime() {
+            var bufferedSettings = Copy.DeepCopy(Settings);
+            ScopeWaveLogger logger = null;
+            try {
+                while (!isRequestedStop && Host.IsConnected) {
+                    var periodEnd = DateTime.Now.AddTicks(bufferedSettings.Time.SamplingPeriodMicrosecond * 10L);
+                    try {
+                        if (isRequestedSetUp) {
+                            isRequestedSetUp = false;
+                            bufferedSettings = Copy.DeepCopy(Settings);
+                            var nextData = WaveData != waveDataBuffer1 ? waveDataBuffer1 : waveDataBuffer2;
+                            for (int c = 0; c < bufferedSettings.Channels.Count; c++) {
+                                nextData[c].Clear();
+                                nextData[c].AddRange(Enumerable.Repeat(double.NaN, bufferedSettings.Time.RecordLength));
+                            }
+                            logger?.Dispose();
+                            logger = bufferedSettings.Save.AutoSave ? new ScopeWaveLogger(bufferedSettings) : null;
+                            WaveDataRingIndex = 0;
+                            BufferdSettings = bufferedSettings;
+                            WaveData = nextData;
+                        }
 
-            GC.Collect();
+                        RunStatus = ScopeRunStatus.Transferring;
+                        var record = bufferedSettings.Channels.Select(channel =>
+                            channel.VariableInfo.Readable && Host.CpuInfo.SupportedWaveDataTypes.Contains(channel.VariableInfo.ActualType)
+                                ? Host.ScopeBox.ReadValue(channel.VariableInfo.Address, channel.VariableInfo.ActualType) / channel.VariableInfo.Scale
+                                : double.NaN).ToArray();
+                        for (int c = 0; c < record.Length; c++) {
+                            WaveData[c][WaveDataRingIndex] = record[c];
+                        }
+                        logger?.Log(record);
+                        Error = null;
+
+                        WaveDataRingIndex = (WaveDataRingIndex + 1) % bufferedSettings.Time.RecordLength;
+                        if (WaveDataRingIndex == 0) {
+                            RaisePropertyChanged(() => WaveData);
+                        }
+                    }
+                    catch (Exception e) {
+                        Error = e.Message;
+                        RunStatus = ScopeRunStatus.Error;
+                    }
+
+                    while (DateTime.Now < periodEnd && !isRequestedStop && !isRequestedSetUp) {
+                        Thread.Sleep(10);
+                    }
+                }
+            }
+            finally {
+                logger?.Dispose();
+            }
         }
 
         private static void SetScopeSetttings(ScopeBox box, CpuInfo cpuInfo, ScopeSettings settings) {
@@ -312,9 +415,8 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
             // applied to captured data. With no such channel it is sent unscaled.
             box.SetTrigger(source: settings.Trigger.Source, edge: settings.Trigger.Edge, mode: settings.Trigger.Mode, level: settings.Trigger.Level * (channel != null ? channel.VariableInfo.Scale : 1.0), type: channel != null ? channel.VariableInfo.ActualType : default(ScopeDataType));
             int index = 0;
-            // Device slot indexes count only channels that can be captured, while Run reads data
-            // by settings index; the two agree only while every channel before a skipped one is
-            // capturable.
+            // Device slot indexes count only channels that can be captured; RunBuffer reads each
+            // channel back from the same slot.
             foreach (var c in settings.Channels) {
                 if (c.VariableInfo.Readable && cpuInfo.SupportedWaveDataTypes.Contains(c.VariableInfo.ActualType)) {
                     box.SetScopeChannel(index++, c.VariableInfo.ActualType, c.VariableInfo.Address);
@@ -327,73 +429,16 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
         /// so one capture is saved even if another is published meanwhile.
         /// </summary>
         public void SaveWaveData(string path) {
-            var saveSettings = BufferdSettings;
-            var saveWaveData = WaveData;
-
-            var header = new string[] { "(time)" }.Concat(saveSettings.Channels.Select(c => c.VariableInfo.ActualName));
-            var rows = Enumerable.Range(0, saveSettings.Time.RecordLength).Select(
-                i => new double[] { i * (saveSettings.Time.SamplingPeriodMicrosecond * 1e-6) }
-                    .Concat(saveWaveData.Select(data => i < data.Count ? data[i] : double.NaN))
-                    .Select(v => v.ToString("r", NumberFormatInfo.InvariantInfo))
-                );
-            var lines = new[] { header }.Concat(rows).Select(s => String.Join(",", s));
-
-            var serialize = new XmlSerializer(typeof(ScopeSettings));
-            using (var sw = new StreamWriter(path)) {
-                serialize.Serialize(sw, saveSettings);
-            }
-            File.WriteAllLines(path + ".csv", lines);
+            ScopeWaveData.Save(path, new ScopeWaveData(BufferdSettings, WaveData));
         }
 
         public void LoadWaveData(string path) {
-            ScopeSettings loadedSettings = null;
-            var serialize = new XmlSerializer(typeof(ScopeSettings));
-            using (var sr = new StreamReader(path))
-            using (var xr = XmlReader.Create(sr, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })) {
-                loadedSettings = serialize.Deserialize(xr) as ScopeSettings;
-            }
+            var loaded = ScopeWaveData.Load(path);
 
-            var lines = File.ReadLines(path + ".csv").Select(line => line.Split(','));
-            var header = lines.ElementAt(0);
-            var rest = lines.Skip(1);
-            using (var headerChannelEnumerator = header.Skip(1).GetEnumerator())
-            using (var channelEnumerator = loadedSettings.Channels.GetEnumerator()) {
-                while (headerChannelEnumerator.MoveNext() && channelEnumerator.MoveNext()) {
-                    var headerChannelName = headerChannelEnumerator.Current;
-                    var channel = channelEnumerator.Current;
-                    // A CSV header that differs from the variable name is kept as the channel's
-                    // Alias.
-                    if (channel.VariableInfo.Name != headerChannelName) {
-                        channel.VariableInfo.Alias = headerChannelName;
-                    }
-                }
-            }
-
-            // Exactly RecordLength rows per channel: missing rows or cells become NaN, extra ones
-            // are ignored.
-            var loadedWaveData = new List<List<double>>(loadedSettings.Channels.Select(_ => new List<double>(loadedSettings.Time.RecordLength)));
-            using (var restEnumerator = rest.GetEnumerator()) {
-                for (int i = 0; i < loadedSettings.Time.RecordLength; i++) {
-                    if (restEnumerator.MoveNext()) {
-                        var restLine = restEnumerator.Current;
-                        using (var restEnumerator2 = restLine.Skip(1).GetEnumerator()) {
-                            foreach (var data in loadedWaveData) {
-                                var restValue = restEnumerator2.MoveNext() ? Double.Parse(restEnumerator2.Current, NumberFormatInfo.InvariantInfo) : double.NaN;
-                                data.Add(restValue);
-                            }
-                        }
-                    }
-                    else {
-                        foreach (var data in loadedWaveData) {
-                            data.Add(double.NaN);
-                        }
-                    }
-                }
-            }
-
-            Settings = loadedSettings;
-            BufferdSettings = Copy.DeepCopy(loadedSettings);
-            WaveData = loadedWaveData;
+            Settings = loaded.Settings;
+            BufferdSettings = Copy.DeepCopy(loaded.Settings);
+            WaveDataRingIndex = 0;
+            WaveData = loaded.WaveData;
             // Viewer mode keeps Run and host setting changes from replacing the loaded capture.
             IsViewerMode = true;
         }
