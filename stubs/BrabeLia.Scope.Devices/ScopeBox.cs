@@ -23,6 +23,7 @@ namespace BrabeLia.Scope.Devices.ScopeBox
         private int baseClock;
         private int recordLength;
         private ScopeStatus status;
+        private bool polled;
 
         public static string[] GetPortNames()
         {
@@ -155,6 +156,7 @@ namespace BrabeLia.Scope.Devices.ScopeBox
                 CheckOpen();
                 slotData = new double[ChannelCount][];
                 status = ScopeStatus.PreTrigger;
+                polled = false;
             }
         }
 
@@ -168,15 +170,15 @@ namespace BrabeLia.Scope.Devices.ScopeBox
         }
 
         /// <summary>
-        /// Each poll moves an armed capture one step on, from PreTrigger to Measured; on reaching
-        /// Measured the slots are sampled.
+        /// The first poll of an armed capture reports PreTrigger and each later one moves it a step
+        /// on, to Measured; on reaching Measured the slots are sampled.
         /// </summary>
         public ScopeStatus GetScopeStatus()
         {
             lock (sync)
             {
                 CheckOpen();
-                if (status >= ScopeStatus.PreTrigger && status < ScopeStatus.Measured)
+                if (polled && status >= ScopeStatus.PreTrigger && status < ScopeStatus.Measured)
                 {
                     status++;
                     if (status == ScopeStatus.Measured)
@@ -188,6 +190,7 @@ namespace BrabeLia.Scope.Devices.ScopeBox
                         }
                     }
                 }
+                polled = true;
                 return status;
             }
         }
