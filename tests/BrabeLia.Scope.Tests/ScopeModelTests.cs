@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using BrabeLia.Scope.Devices.ScopeBox;
 using BrabeLia.Scope.ScopeApp.Models;
 using BrabeLia.Scope.ScopeApp.Modules.Scope.Models;
 using Xunit;
@@ -53,6 +55,46 @@ namespace BrabeLia.Scope.Tests
                 Assert.False(model.IsViewerMode);
                 Assert.Same(host.ProjectSettings.GetSettings<ScopeSettings>(), model.Settings);
                 Assert.Equal(101, model.BufferdSettings.Time.RecordLength);
+            }
+        }
+
+        /// <summary>
+        /// Runs with autosave on in a project never saved, so the autosave fails. The model is
+        /// made after the box is connected, so it holds no channel, and before the run's
+        /// settings are set, so only a published setup carries them.
+        /// </summary>
+        private static ScopeModel RunWithFailingAutosave(ScopeAppHost host, ScopeTimeMode mode)
+        {
+            host.NewProject();
+            host.ScopeBox.PortName = ScopeBox.GetPortNames().Single();
+            host.OpenScopeBox();
+            var model = new ScopeModel(host);
+            model.Settings.Time.Mode = mode;
+            model.Settings.Trigger.Mode = TriggerMode.Single;
+            model.Settings.Save.AutoSave = true;
+            model.Run();
+            return model;
+        }
+
+        [Fact]
+        public void ASingleCaptureWhoseAutosaveFailsEndsTheRun()
+        {
+            using (var host = new ScopeAppHost())
+            using (var model = RunWithFailingAutosave(host, ScopeTimeMode.Buffer))
+            {
+                Assert.True(SpinWait.SpinUntil(() => !model.IsRunning, 5000));
+                Assert.NotNull(model.Error);
+            }
+        }
+
+        [Fact]
+        public void ARealtimeRunWhoseAutosaveFailsPublishesItsRecord()
+        {
+            using (var host = new ScopeAppHost())
+            using (var model = RunWithFailingAutosave(host, ScopeTimeMode.Realtime))
+            {
+                Assert.True(SpinWait.SpinUntil(() => model.BufferdSettings.Save.AutoSave, 5000));
+                Assert.True(model.IsRunning);
             }
         }
     }

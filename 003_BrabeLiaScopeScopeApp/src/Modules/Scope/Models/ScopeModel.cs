@@ -328,12 +328,15 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                     }
                     WaveData = nextData;
 
+                    // Single trigger mode stops after one completed capture, also when its
+                    // autosave fails: the catch then loops back to the stop check.
+                    if (bufferedSettings.Trigger.Mode == TriggerMode.Single) isRequestedStop = true;
+
                     if (bufferedSettings.Save.AutoSave) {
                         ScopeWaveData.Save(string.Empty, new ScopeWaveData(bufferedSettings, nextData));
                     }
 
-                    // Single trigger mode stops after one completed capture.
-                    if (isRequestedStop || bufferedSettings.Trigger.Mode == TriggerMode.Single) break;
+                    if (isRequestedStop) break;
                 }
                 catch (Exception e) {
                     Error = e.Message;
@@ -366,10 +369,13 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                                 nextData[c].AddRange(Enumerable.Repeat(double.NaN, bufferedSettings.Time.RecordLength));
                             }
                             logger?.Dispose();
-                            logger = bufferedSettings.Save.AutoSave ? new ScopeWaveLogger(bufferedSettings) : null;
+                            logger = null;
                             WaveDataRingIndex = 0;
                             BufferdSettings = bufferedSettings;
                             WaveData = nextData;
+                            // Made after the new ring is published, so a failing autosave leaves
+                            // the run recording without logging.
+                            logger = bufferedSettings.Save.AutoSave ? new ScopeWaveLogger(bufferedSettings) : null;
                         }
 
                         RunStatus = ScopeRunStatus.Transferring;

@@ -87,7 +87,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
             // Flushes at most once every 10 seconds instead of after every record.
             if (currentDateTime - lastFlushDateTime > flushTimeSpan)
             {
-                var flushAsync = writer.FlushAsync();
+                writer.Flush();
                 lastFlushDateTime = currentDateTime;
             }
 

@@ -78,9 +78,9 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
                 // again.
                 spectrum[0] *= 0.5;
                 int halfPoint = dataCount / 2 + 1;
-                // halfPoint is odd exactly when N is a multiple of 4; halving the last kept bin
-                // then treats it as the Nyquist bin.
-                if ((halfPoint & 1) != 0)
+                // For an even N above 1 the last kept bin, N/2, is the Nyquist bin, which has no
+                // mirrored half either.
+                if ((dataCount & 1) == 0 && dataCount > 1)
                 {
                     spectrum[halfPoint - 1] *= 0.5;
                 }
