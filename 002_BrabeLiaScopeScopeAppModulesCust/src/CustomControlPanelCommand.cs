@@ -46,6 +46,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel
                     Content = panel,
                     DataContext = viewModel,
                     SizeToContent = SizeToContent.WidthAndHeight,
+                    // Owned by the main window, so the panel and its timers close with it.
+                    Owner = Application.Current.MainWindow,
                 };
                 window.Closed += (s, e) => viewModel.Dispose();
                 window.Show();
