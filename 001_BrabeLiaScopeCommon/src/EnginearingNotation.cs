@@ -154,9 +154,10 @@ namespace BrabeLia.Scope.Common
                 processedString = processedString.Substring(0, processedString.Length - prefix.Symbol.Length);
                 factor = prefix.Factor;
             }
-            // For example, "1.5k" leaves "1.5", which gives 1500. Text that Double.Parse cannot
-            // read throws here, including a symbol that is not in the table.
-            return Double.Parse(processedString) * factor;
+            // For example, "1.5k" leaves "1.5", which gives 1500. The number is read with the
+            // invariant culture, as ToString writes it. Text that Double.Parse cannot read throws
+            // here, including a symbol that is not in the table.
+            return Double.Parse(processedString, System.Globalization.NumberFormatInfo.InvariantInfo) * factor;
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Serialization;
 using BrabeLia.Scope.Common;
 using Xunit;
@@ -84,6 +86,19 @@ namespace BrabeLia.Scope.Tests
             Assert.Equal(7, plain);
             Assert.False(EnginearingNotation.TryParse("1.5x", out var bad));
             Assert.Equal(0, bad);
+
+            // The text ToString writes reads back under a culture whose decimal mark is a comma.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(EnginearingNotation.TryParse(EnginearingNotation.ToString(0.0123, 3), out var comma));
+                Assert.Equal(0.0123, comma, 12);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
