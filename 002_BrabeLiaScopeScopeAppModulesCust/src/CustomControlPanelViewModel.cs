@@ -188,10 +188,9 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
 
             foreach (var cashe in localCollection)
             {
-                var pendingValue = cashe.PendingValue;
-
-                // Only the latest value entered since the last 100 ms tick is written.
-                cashe.PendingValue = null;
+                // Only the latest value entered since the last 100 ms tick is written. It is taken
+                // and cleared in one step, so an entry made meanwhile waits for the next tick.
+                var pendingValue = Interlocked.Exchange(ref cashe.PendingValue, null);
 
                 if (!host.IsConnected)
                     break;
@@ -319,7 +318,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
 
             public object Value { get; set; }
             public bool ToBeUpdated { get; set; }
-            public object PendingValue { get; set; }
+            public object PendingValue;
         }
 
         #endregion
