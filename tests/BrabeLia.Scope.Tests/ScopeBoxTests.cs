@@ -60,6 +60,10 @@ namespace BrabeLia.Scope.Tests
                 Connect();
 
                 Assert.Equal(host.ScopeInfo.MaxWachChannelCount, watch.Channels.Count);
+
+                // Naming one added channel leaves the other added channels unnamed.
+                watch.Channels[0].VariableName = "speed";
+                Assert.Equal(string.Empty, watch.Channels[1].VariableName);
             }
         }
 

@@ -44,6 +44,8 @@ namespace BrabeLia.Scope.Tests
                 Assert.Equal(61, File.ReadLines(path + ".csv").Count());
 
                 model.LoadWaveData(path);
+                // The loaded capture's files are free again, so it can be saved over.
+                model.SaveWaveData(path);
                 host.NewProject();
 
                 Assert.True(model.IsViewerMode);

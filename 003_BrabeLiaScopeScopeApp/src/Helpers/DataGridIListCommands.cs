@@ -50,7 +50,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers {
 
             // restore focus to current cell
             if (dataGrid.IsKeyboardFocusWithin)
-                dataGrid.GetCurrentCell().Focus();
+                dataGrid.GetCurrentCell()?.Focus();
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers {
 
                 // restore focus to current cell
                 if (dataGrid.IsKeyboardFocusWithin)
-                    dataGrid.GetCurrentCell().Focus();
+                    dataGrid.GetCurrentCell()?.Focus();
             }
         }
 
@@ -254,7 +254,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers {
 
                 // restore focus to current cell
                 if (dataGrid.IsKeyboardFocusWithin)
-                    dataGrid.GetCurrentCell().Focus();
+                    dataGrid.GetCurrentCell()?.Focus();
             }
         }
 

@@ -170,15 +170,20 @@ namespace BrabeLia.Scope.ScopeApp.Models
                 setting.Common.VariableInfoFile.Path = GetRelativePath(tmpStr, Path.GetDirectoryName(fileName));
             }
 
-            XmlSerializer serializer = new XmlSerializer(typeof(ProjectSettings), ModuleSettingsTypes);
-            using (StreamWriter sw = new StreamWriter(fileName))
+            try
             {
-                serializer.Serialize(sw, setting);
+                XmlSerializer serializer = new XmlSerializer(typeof(ProjectSettings), ModuleSettingsTypes);
+                using (StreamWriter sw = new StreamWriter(fileName))
+                {
+                    serializer.Serialize(sw, setting);
+                }
             }
-
-            // Not reached if serialization throws, in which case the object keeps the relative
-            // path.
-            setting.Common.VariableInfoFile.Path = tmpStr;
+            finally
+            {
+                // Also restored when serialization throws, so a later save starts from the
+                // absolute path again.
+                setting.Common.VariableInfoFile.Path = tmpStr;
+            }
         }
 
         public static ProjectSettings Load(string fileName)
@@ -248,9 +253,17 @@ namespace BrabeLia.Scope.ScopeApp.Models
                 folder += Path.DirectorySeparatorChar;
             }
             Uri folderUri = new Uri(folder);
+            Uri relativeUri = folderUri.MakeRelativeUri(pathUri);
+            // A file on another host, such as a network share, has no relative form;
+            // MakeRelativeUri then gives its absolute URI, and the path is kept as it is. (One on
+            // another drive comes back as its own rooted path, D:/b/v.txt.)
+            if (relativeUri.IsAbsoluteUri)
+            {
+                return filespec;
+            }
             // The URI form escapes characters such as spaces, and they are unescaped here; for
             // example, a file at C:\a\b\v.txt relative to C:\a\ gives b\v.txt.
-            return Uri.UnescapeDataString(folderUri.MakeRelativeUri(pathUri).ToString().Replace('/', Path.DirectorySeparatorChar));
+            return Uri.UnescapeDataString(relativeUri.ToString().Replace('/', Path.DirectorySeparatorChar));
         }
     }
 }

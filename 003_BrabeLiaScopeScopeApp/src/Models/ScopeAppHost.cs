@@ -170,28 +170,38 @@ namespace BrabeLia.Scope.ScopeApp.Models
         {
             ScopeBox.Open();
 
-            // Cleared before the clock exchange so a tolerated NAK leaves null rather than the
-            // clock from an earlier connection.
-            ActualScopeBaseClock = null;
-
             try
             {
-                // Festlegen der Basisfrequenz
-                ScopeBox.ActivateScope();
-                ScopeBox.SetScopeBaseClock(ProjectSettings.Common.Communication.ScopeBaseClock);
-                ActualScopeBaseClock = ScopeBox.GetScopeBaseClock();
+                // Cleared before the clock exchange so a tolerated NAK leaves null rather than the
+                // clock from an earlier connection.
+                ActualScopeBaseClock = null;
+
+                try
+                {
+                    // Festlegen der Basisfrequenz
+                    ScopeBox.ActivateScope();
+                    ScopeBox.SetScopeBaseClock(ProjectSettings.Common.Communication.ScopeBaseClock);
+                    ActualScopeBaseClock = ScopeBox.GetScopeBaseClock();
+                }
+                catch (ScopeBoxNakException ex)
+                {
+                    // A NAK with error code 7 is tolerated so the connection still completes;
+                    // ActualScopeBaseClock then stays null. Any other NAK aborts the open.
+                    if (ex.ErrorCode != 7)
+                        throw;
+                }
+
+                // Scope-Info ermitteln
+                ScopeInfo = ScopeBox.GetScopeInfo();
+                CpuInfo = ScopeBox.GetCpuInfo();
             }
-            catch (ScopeBoxNakException ex)
+            catch
             {
-                // A NAK with error code 7 is tolerated so the connection still completes;
-                // ActualScopeBaseClock then stays null. Any other NAK aborts the open.
-                if (ex.ErrorCode != 7)
-                    throw;
+                // An open that fails closes the box again, so it is not left open while the host
+                // reports disconnected.
+                ScopeBox.Close();
+                throw;
             }
-            
-            // Scope-Info ermitteln
-            ScopeInfo = ScopeBox.GetScopeInfo();
-            CpuInfo = ScopeBox.GetCpuInfo();
             // Set last so Connected fires only after the clock and info reads have succeeded.
             IsConnected = true;
         }

@@ -24,7 +24,8 @@ namespace ScopeApp
 
         private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
-            this.viewModel.CloseCommand.Execute(null);
+            // A failed save cancels the closing, so the project is not lost.
+            this.viewModel.CloseCommand.Execute(e);
         }
 
         private void ExitMenuItem_Click(object sender, RoutedEventArgs e)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using GalaSoft.MvvmLight;
 using BrabeLia.Scope.ScopeApp.Models;
@@ -127,6 +128,8 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         private void host_ProjectChanged(object sender, EventArgs e)
         {
             this.UpdateVariableInfos();
+            // ScopeBaseClock reads through to the new project, so the view is told to re-read it.
+            this.RaisePropertyChanged("ScopeBaseClock");
         }
 
         #endregion
@@ -175,7 +178,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         public int ScopeBaseClock
         {
             // There is no backing field; the value is read from whatever project the host holds.
-            // ProjectChanged does not raise ScopeBaseClock.
+            // ProjectChanged raises ScopeBaseClock.
             get { return this.host.ProjectSettings.Common.Communication.ScopeBaseClock; }
             set
             {
@@ -418,31 +421,37 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
 
         #region CloseCommand
 
-        private RelayCommand closeCommand;
+        private RelayCommand<CancelEventArgs> closeCommand;
 
         /// <summary>
         /// Close コマンドを取得します。
         /// </summary>
-        public RelayCommand CloseCommand
+        public RelayCommand<CancelEventArgs> CloseCommand
         {
             get
             {
-                return this.closeCommand ?? (this.closeCommand = new RelayCommand(this.ExecuteClose));
+                return this.closeCommand ?? (this.closeCommand = new RelayCommand<CancelEventArgs>(this.ExecuteClose));
             }
         }
 
         /// <summary>
         /// The order is: stop the timer, close the box, save, then dispose. Saving opens Save As
         /// when no project file is set. A failure shows a message and skips the steps after it.
+        /// A save that fails cancels the closing, and the timer starts again to reconnect.
         /// </summary>
-        private void ExecuteClose()
+        private void ExecuteClose(CancelEventArgs e)
         {
             try
             {
-                this.connectTimer.Dispose();
+                this.StopConnectTimer();
                 this.host.CloseScopeBox();
 
-                this.ExecuteSaveProject();
+                if (!this.ExecuteSaveProject())
+                {
+                    e.Cancel = true;
+                    this.StartConnectTimer();
+                    return;
+                }
 
                 this.Dispose();
             }
@@ -562,11 +571,15 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             get
             {
                 return this.saveProjectCommand ??
-                    (this.saveProjectCommand = new RelayCommand(this.ExecuteSaveProject));
+                    (this.saveProjectCommand = new RelayCommand(() => this.ExecuteSaveProject()));
             }
         }
 
-        private void ExecuteSaveProject()
+        /// <summary>
+        /// Returns false when saving failed; a Save As dialog that is cancelled saves nothing and
+        /// returns true.
+        /// </summary>
+        private bool ExecuteSaveProject()
         {
             // With no project path yet, Save falls back to Save As.
             if (!string.IsNullOrEmpty(UserAppSettings.Current.ProjectFile))
@@ -578,12 +591,14 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                 catch (Exception ex)
                 {
                     System.Windows.MessageBox.Show(ex.Message);
+                    return false;
                 }
             }
             else
             {
-                this.ExecuteSaveAsProject();
+                return this.ExecuteSaveAsProject();
             }
+            return true;
         }
 
         #endregion
@@ -600,11 +615,11 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             get
             {
                 return this.saveAsProjectCommand ??
-                    (this.saveAsProjectCommand = new RelayCommand(this.ExecuteSaveAsProject));
+                    (this.saveAsProjectCommand = new RelayCommand(() => this.ExecuteSaveAsProject()));
             }
         }
 
-        private void ExecuteSaveAsProject()
+        private bool ExecuteSaveAsProject()
         {
             SaveFileDialog dialog = new SaveFileDialog();
 
@@ -627,8 +642,10 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                 catch (Exception ex)
                 {
                     System.Windows.MessageBox.Show(ex.Message);
+                    return false;
                 }
             }
+            return true;
         }
 
         #endregion

@@ -728,7 +728,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             else
             {
                 cursorYt.YAxisKey = yDisplayAxis.Key;
-                cursorYt.EndPoint = new DataPoint(1, level);
+                cursorYt.EndPoint = new DataPoint(0, level);
                 cursorYt.Color = OxyColors.White;
                 cursorXt.Color = OxyColors.White;
             }

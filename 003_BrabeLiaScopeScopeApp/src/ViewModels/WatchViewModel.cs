@@ -176,9 +176,9 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         private bool CanExecuteWrite()
         {
             // Write is allowed only while connected and when no earlier write task is still
-            // running.
+            // waiting or running.
             return this.model.Host.IsConnected &&
-                (this.writeTask == null || this.writeTask.Status != TaskStatus.Running);
+                (this.writeTask == null || this.writeTask.IsCompleted);
         }
         #endregion
 
@@ -209,7 +209,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             // Manual read is disabled while auto read is on, so the two never overlap from this
             // view.
             return this.model.Host.IsConnected && !this.model.AllowAutoRead &&
-                (this.readTask == null || this.readTask.Status != TaskStatus.Running);
+                (this.readTask == null || this.readTask.IsCompleted);
         }
         #endregion
 

@@ -209,16 +209,26 @@ namespace BrabeLia.Scope.ScopeApp.Models.Host
         public void OpenScopeBox()
         {
             this.ScopeBox.Open();
-            // Cleared first so a failure in the following calls leaves no stale clock from an
-            // earlier connection.
-            this.ActualScopeBaseClock = null;
-            this.ScopeBox.ActivateScope();
-            // The clock is requested from settings, then read back, because the box may report a
-            // different value in ActualScopeBaseClock.
-            this.ScopeBox.SetScopeBaseClock(this.ProjectSettings.Common.Communication.ScopeBaseClock);
-            this.ActualScopeBaseClock = this.ScopeBox.GetScopeBaseClock();
-            this.ScopeInfo = this.ScopeBox.GetScopeInfo();
-            this.CpuInfo = this.ScopeBox.GetCpuInfo();
+            try
+            {
+                // Cleared first so a failure in the following calls leaves no stale clock from an
+                // earlier connection.
+                this.ActualScopeBaseClock = null;
+                this.ScopeBox.ActivateScope();
+                // The clock is requested from settings, then read back, because the box may report
+                // a different value in ActualScopeBaseClock.
+                this.ScopeBox.SetScopeBaseClock(this.ProjectSettings.Common.Communication.ScopeBaseClock);
+                this.ActualScopeBaseClock = this.ScopeBox.GetScopeBaseClock();
+                this.ScopeInfo = this.ScopeBox.GetScopeInfo();
+                this.CpuInfo = this.ScopeBox.GetCpuInfo();
+            }
+            catch
+            {
+                // A failed open closes the box again, so it is not left open while the host
+                // reports disconnected.
+                this.ScopeBox.Close();
+                throw;
+            }
             // Connected is raised only after all information is read, so handlers see this
             // connection's ScopeInfo and CpuInfo.
             this.IsConnected = true;

@@ -94,15 +94,20 @@ namespace BrabeLia.Scope.ScopeApp.Models.Host
 				setting.Common.VariableInfoFile.Path = GetRelativePath(variableInfoPath, Path.GetDirectoryName(fileName));
 			}
 
-			XmlSerializer xs = new(typeof(ProjectSettings));
-			using (StreamWriter writer = new(fileName))
+			try
 			{
-				xs.Serialize(writer, setting);
+				XmlSerializer xs = new(typeof(ProjectSettings));
+				using (StreamWriter writer = new(fileName))
+				{
+					xs.Serialize(writer, setting);
+				}
 			}
-
-			// Restores the absolute path, since the in-memory settings must not keep the relative
-			// form after saving.
-			setting.Common.VariableInfoFile.Path = variableInfoPath;
+			finally
+			{
+				// Restores the absolute path, also when writing throws, since the in-memory
+				// settings must not keep the relative form after saving.
+				setting.Common.VariableInfoFile.Path = variableInfoPath;
+			}
 		}
 
 		#endregion
@@ -189,9 +194,16 @@ namespace BrabeLia.Scope.ScopeApp.Models.Host
 				folder += Path.DirectorySeparatorChar;
 			}
 			Uri folderUri = new(folder);
+			Uri relativeUri = folderUri.MakeRelativeUri(pathUri);
+			// A file on another host, such as a network share, has no relative form and is kept
+			// as it is; one on another drive comes back as its own rooted path.
+			if (relativeUri.IsAbsoluteUri)
+			{
+				return filespec;
+			}
 			// Uri escapes characters such as spaces as %20 and uses forward slashes; both are
 			// undone here for a file-system path.
-			return Uri.UnescapeDataString(folderUri.MakeRelativeUri(pathUri).ToString().Replace('/', Path.DirectorySeparatorChar));
+			return Uri.UnescapeDataString(relativeUri.ToString().Replace('/', Path.DirectorySeparatorChar));
 		}
 
 		#endregion

@@ -18,9 +18,12 @@ namespace BrabeLia.Scope.ScopeApp.Models.Scope {
         [XmlAttribute]
         public string VariableName {
             get { return VariableInfo.Name; }
-            // Writes through to whatever VariableInfo returns, which before linking may be the
-            // shared empty info.
-            set { VariableInfo.Name = value; }
+            // An unset channel, or one on the shared empty info, gets an info of its own first, so
+            // the name does not rename the empty info of every other channel.
+            set {
+                if (ReferenceEquals(VariableInfo, CommonSettings.EmptyVariableInfo)) variableInfo = new ScopeExtendedVariableInfo();
+                VariableInfo.Name = value;
+            }
         }
         [XmlAttribute]
         public double ValuePerDivision { get; set;}

@@ -93,8 +93,9 @@ namespace BrabeLia.Scope.ScopeApp.Models.Watch
 			get { return VariableInfo.Name; }
 			set
 			{
-				// Renames the linked variable object itself, which may be shared with other
-				// settings.
+				// Renames the linked variable object itself. A channel on the shared empty info
+				// gets one of its own first, so other channels keep their empty name.
+				if (ReferenceEquals(VariableInfo, CommonSettings.EmptyVariableInfo)) variableInfo = new ScopeExtendedVariableInfo();
 				VariableInfo.Name = value;
 				RaisePropertyChanged(nameof(VariableName));
 			}

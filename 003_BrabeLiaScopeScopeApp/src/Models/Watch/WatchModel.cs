@@ -24,7 +24,8 @@ namespace BrabeLia.Scope.ScopeApp.Models.Watch
 		public IHost Host { get; set; }
 
 		private Timer autoReadTimer;
-		private bool autoReading;
+		private int autoReading;
+		private readonly object channelsLock = new();
 
 		#endregion
 
@@ -94,6 +95,9 @@ namespace BrabeLia.Scope.ScopeApp.Models.Watch
 			if (disposing)
 			{
 				autoReadTimer.Dispose();
+				Host.Connected -= Host_Connected;
+				Host.Disconnected -= Host_Disconnected;
+				Host.ProjectSettingsChanged -= Host_ProjectSettingsChanged;
 			}
 
 			IsDisposed = true;
@@ -111,9 +115,8 @@ namespace BrabeLia.Scope.ScopeApp.Models.Watch
 			Host.Disconnected += Host_Disconnected;
 			Host.ProjectSettingsChanged += Host_ProjectSettingsChanged;
 
-			// Starts at once with a 1-second period, before the stored period or the auto-read
-			// setting are applied.
-			autoReadTimer = new(AutoRead, null, 0, 1000);
+			// Starts at once with the stored period; a tick does nothing while auto-read is off.
+			autoReadTimer = new(AutoRead, null, 0, Settings.AutoReadPeriod);
 		}
 
 		private void Host_Connected(object sender, EventArgs e) { AdjustChannelCount(); }
@@ -133,16 +136,19 @@ namespace BrabeLia.Scope.ScopeApp.Models.Watch
 		private void AdjustChannelCount()
 		{
 			// Trims or pads the channel list to exactly the device's channel count; padding uses
-			// empty channels.
+			// empty channels. The list changes under the lock that Read and Write copy it under.
 			int max = Host.ScopeInfo.MaxWachChannelCount;
-			if (Settings.Channels.Count > max)
+			lock (channelsLock)
 			{
-				Settings.Channels.RemoveRange(max, Settings.Channels.Count - max);
-			}
-			else if (Settings.Channels.Count < max)
-			{
-				Settings.Channels.AddRange(
-					Enumerable.Range(0, max - Settings.Channels.Count).Select(_ => new WatchChannel(CommonSettings.EmptyVariableInfo)));
+				if (Settings.Channels.Count > max)
+				{
+					Settings.Channels.RemoveRange(max, Settings.Channels.Count - max);
+				}
+				else if (Settings.Channels.Count < max)
+				{
+					Settings.Channels.AddRange(
+						Enumerable.Range(0, max - Settings.Channels.Count).Select(_ => new WatchChannel(CommonSettings.EmptyVariableInfo)));
+				}
 			}
 		}
 
@@ -152,16 +158,16 @@ namespace BrabeLia.Scope.ScopeApp.Models.Watch
 		private void AutoRead(object stateInfo)
 		{
 			// Skips a tick while a previous read is still running, so slow reads do not pile up.
-			if (AllowAutoRead && Host.IsConnected && !autoReading)
+			// The flag is taken atomically, so two ticks cannot both pass it.
+			if (AllowAutoRead && Host.IsConnected && Interlocked.Exchange(ref autoReading, 1) == 0)
 			{
-				autoReading = true;
 				try
 				{
 					Read();
 				}
 				finally
 				{
-					autoReading = false;
+					autoReading = 0;
 				}
 			}
 		}
@@ -174,7 +180,12 @@ namespace BrabeLia.Scope.ScopeApp.Models.Watch
 		{
 			// A snapshot taken before writing, so the list is not enumerated while device calls
 			// run.
-			var items = Settings.Channels.Where(c => c.IsSelectedToWrite)
+			WatchChannel[] channels;
+			lock (channelsLock)
+			{
+				channels = Settings.Channels.ToArray();
+			}
+			var items = channels.Where(c => c.IsSelectedToWrite)
 				.Select(c => new { Channel = c, c.VariableInfo.Address, Value = c.WriteRawValue, Type = c.VariableInfo.ActualType })
 				.ToArray();
 			foreach (var item in items)
@@ -196,7 +207,12 @@ namespace BrabeLia.Scope.ScopeApp.Models.Watch
 
 		public void Read()
 		{
-			var items = Settings.Channels.Where(c => c.IsSelectedToRead)
+			WatchChannel[] channels;
+			lock (channelsLock)
+			{
+				channels = Settings.Channels.ToArray();
+			}
+			var items = channels.Where(c => c.IsSelectedToRead)
 				.Select(c => new { Channel = c, c.VariableInfo.Address, Type = c.VariableInfo.ActualType })
 				.ToArray();
 			foreach (var item in items)

@@ -278,9 +278,11 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Controls
                 }
 
                 // When fewer samples arrived than one pixel holds, the rebuild is skipped. A ring
-                // index of 0 always counts as a real change.
+                // index of 0 always counts as a real change, and so does an unmoved one, which means
+                // the source was replaced or changed in place.
                 var isFewVisibleNewPoints =
                     PointsRingIndex != 0 &&
+                    ringGrowth > 0 &&
                     ringGrowth < pointsPerPixel;
 
                 // A zoom or pan always forces a rebuild. New data forces one only when it adds at

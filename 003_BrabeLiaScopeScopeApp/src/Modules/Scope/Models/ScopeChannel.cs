@@ -43,6 +43,9 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
       }
       set
       {
+        // A channel on the shared empty info gets one of its own first, so the name does not
+        // rename the empty info of every other channel.
+        if (ReferenceEquals(VariableInfo, CommonSettings.EmptyVariableInfo)) variableInfo = new ScopeExtendedVariableInfo();
         VariableInfo.Name = value;
       }
     }

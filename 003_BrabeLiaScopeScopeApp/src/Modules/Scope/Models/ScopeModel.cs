@@ -88,6 +88,11 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
         /// </summary>
         private List<List<double>> waveDataBuffer1 = new List<List<double>>();
         private List<List<double>> waveDataBuffer2 = new List<List<double>>();
+        /// <summary>
+        /// Held while the capture fills and publishes a buffer and while a project change resets
+        /// them, so a capture never publishes over the reset. Nothing raises events under it.
+        /// </summary>
+        private readonly object waveDataLock = new object();
         private List<List<double>> waveData;
         public List<List<double>> WaveData {
             get { return waveData; }
@@ -145,19 +150,23 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
             if (IsViewerMode) return;
 
             Settings = backupSettings;
-            if (Host.IsConnected) {
-                AdjustChannelCount();
-            }
+            lock (waveDataLock) {
+                if (Host.IsConnected) {
+                    AdjustChannelCount();
+                }
 
-            // Clears the buffer not on display and swaps it in, so the view gets empty traces for
-            // the new settings without touching the published list.
-            var nextData = WaveData != waveDataBuffer1 ? waveDataBuffer1 : waveDataBuffer2;
-            foreach (var data in nextData) {
-                data.Clear();
-            }
+                // Clears the buffer not on display and swaps it in, so the view gets empty traces
+                // for the new settings without touching the published list.
+                var nextData = waveData != waveDataBuffer1 ? waveDataBuffer1 : waveDataBuffer2;
+                foreach (var data in nextData) {
+                    data.Clear();
+                }
 
-            BufferdSettings = Copy.DeepCopy(Settings);
-            WaveData = nextData;
+                bufferdSettings = Copy.DeepCopy(Settings);
+                waveData = nextData;
+            }
+            RaisePropertyChanged(() => BufferdSettings);
+            RaisePropertyChanged(() => WaveData);
         }
 
         /// <summary>
@@ -306,27 +315,34 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                     if (isRequestedSetUp) continue;
 
                     // Fills the hidden buffer, then publishes it by assigning WaveData, so the
-                    // view only ever sees complete captures.
-                    var nextData = WaveData != waveDataBuffer1 ? waveDataBuffer1 : waveDataBuffer2;
-                    for (int c = 0; c < bufferedSettings.Channels.Count; c++) {
-                        var channel = bufferedSettings.Channels[c];
-                        var data = nextData[c];
-                        data.Clear();
-                        // Resizes capacity if too small or much larger than needed, freeing space
-                        // after a smaller record length.
-                        if (data.Capacity < bufferedSettings.Time.RecordLength || data.Capacity > bufferedSettings.Time.RecordLength / 16) {
-                            data.Capacity = bufferedSettings.Time.RecordLength;
+                    // view only ever sees complete captures. A stop requested by a project
+                    // change before the lock is taken ends the run without publishing.
+                    List<List<double>> nextData;
+                    lock (waveDataLock) {
+                        if (isRequestedStop) break;
+                        nextData = waveData != waveDataBuffer1 ? waveDataBuffer1 : waveDataBuffer2;
+                        for (int c = 0; c < bufferedSettings.Channels.Count; c++) {
+                            var channel = bufferedSettings.Channels[c];
+                            var data = nextData[c];
+                            data.Clear();
+                            // Resizes capacity if too small or much larger than needed, freeing
+                            // space after a smaller record length.
+                            if (data.Capacity < bufferedSettings.Time.RecordLength || data.Capacity > bufferedSettings.Time.RecordLength / 16) {
+                                data.Capacity = bufferedSettings.Time.RecordLength;
+                            }
+                            data.AddRange(datas[c]);
                         }
-                        data.AddRange(datas[c]);
+                        datas.Clear();
+
+                        if (bufferedSettings != null) {
+                            bufferdSettings = bufferedSettings;
+                        }
+                        waveData = nextData;
                     }
-                    datas.Clear();
 
                     Error = null;
-
-                    if (bufferedSettings != null) {
-                        BufferdSettings = bufferedSettings;
-                    }
-                    WaveData = nextData;
+                    RaisePropertyChanged(() => BufferdSettings);
+                    RaisePropertyChanged(() => WaveData);
 
                     // Single trigger mode stops after one completed capture, also when its
                     // autosave fails: the catch then loops back to the stop check.
@@ -363,16 +379,23 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                         if (isRequestedSetUp) {
                             isRequestedSetUp = false;
                             bufferedSettings = Copy.DeepCopy(Settings);
-                            var nextData = WaveData != waveDataBuffer1 ? waveDataBuffer1 : waveDataBuffer2;
-                            for (int c = 0; c < bufferedSettings.Channels.Count; c++) {
-                                nextData[c].Clear();
-                                nextData[c].AddRange(Enumerable.Repeat(double.NaN, bufferedSettings.Time.RecordLength));
-                            }
                             logger?.Dispose();
                             logger = null;
                             WaveDataRingIndex = 0;
-                            BufferdSettings = bufferedSettings;
-                            WaveData = nextData;
+                            // Like a buffer capture, a new ring is neither filled nor published
+                            // once a project change has requested the stop.
+                            lock (waveDataLock) {
+                                if (isRequestedStop) break;
+                                var nextData = waveData != waveDataBuffer1 ? waveDataBuffer1 : waveDataBuffer2;
+                                for (int c = 0; c < bufferedSettings.Channels.Count; c++) {
+                                    nextData[c].Clear();
+                                    nextData[c].AddRange(Enumerable.Repeat(double.NaN, bufferedSettings.Time.RecordLength));
+                                }
+                                bufferdSettings = bufferedSettings;
+                                waveData = nextData;
+                            }
+                            RaisePropertyChanged(() => BufferdSettings);
+                            RaisePropertyChanged(() => WaveData);
                             // Made after the new ring is published, so a failing autosave leaves
                             // the run recording without logging.
                             logger = bufferedSettings.Save.AutoSave ? new ScopeWaveLogger(bufferedSettings) : null;

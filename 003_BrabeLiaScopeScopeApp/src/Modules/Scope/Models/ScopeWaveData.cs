@@ -111,28 +111,31 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
             var waveData = new List<List<double>>(
                     settings.Channels.Select(a => new List<double>(settings.Time.RecordLength)));
 
-            var recordsEnum = records.GetEnumerator();
             // Each channel always ends with RecordLength values. Missing rows or cells become NaN,
-            // and extra rows or columns are ignored.
-            for (int i = 0; i < settings.Time.RecordLength; i++)
+            // and extra rows or columns are ignored. Disposing the enumerator closes the CSV even
+            // when rows are left unread.
+            using (var recordsEnum = records.GetEnumerator())
             {
-                if (recordsEnum.MoveNext())
+                for (int i = 0; i < settings.Time.RecordLength; i++)
                 {
-                    var current = recordsEnum.Current;
-                    var currents = current.Skip(1).GetEnumerator();
+                    if (recordsEnum.MoveNext())
+                    {
+                        var current = recordsEnum.Current;
+                        var currents = current.Skip(1).GetEnumerator();
 
-                    foreach (var data in waveData)
-                    {
-                        var value = currents.MoveNext() ? double.Parse(currents.Current, System.Globalization.NumberFormatInfo.InvariantInfo)
-            : double.NaN;
-                        data.Add(value);
+                        foreach (var data in waveData)
+                        {
+                            var value = currents.MoveNext() ? double.Parse(currents.Current, System.Globalization.NumberFormatInfo.InvariantInfo)
+                : double.NaN;
+                            data.Add(value);
+                        }
                     }
-                }
-                else
-                {
-                    foreach (var data in waveData)
+                    else
                     {
-                        data.Add(double.NaN);
+                        foreach (var data in waveData)
+                        {
+                            data.Add(double.NaN);
+                        }
                     }
                 }
             }

@@ -114,17 +114,16 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
 
         protected virtual void Dispose(bool disposing)
         {
-            // Repeated calls do nothing. The writer is released on both the Dispose and the
-            // finalizer path.
+            // Repeated calls do nothing. The writer is released on the Dispose path only; on the
+            // finalizer path its file may already be finalized.
             if (IsDisposed) return;
             if (disposing)
             {
-            }
-
-            if (writer != null)
-            {
-                writer.Dispose();
-                writer = null;
+                if (writer != null)
+                {
+                    writer.Dispose();
+                    writer = null;
+                }
             }
 
             IsDisposed = true;

@@ -714,7 +714,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             else
             {
                 this.cursorYt.YAxisKey = this.yDisplayAxis.Key;
-                this.cursorYt.EndPoint = new DataPoint(1.0, xt);
+                this.cursorYt.EndPoint = new DataPoint(0.0, xt);
                 this.cursorYt.Color = OxyColors.White;
                 this.cursorXt.Color = OxyColors.White;
             }

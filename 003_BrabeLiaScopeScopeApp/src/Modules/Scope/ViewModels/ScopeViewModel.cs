@@ -119,7 +119,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                 }
                 else
                 {
-                    Debug.Assert(false);
+                    // Buffer mode while disconnected has no device limits to apply.
+                    Debug.Assert(model.Settings.Time.Mode == ScopeTimeMode.Buffer);
                 }
                 // Returning on an unchanged value avoids a needless RequestSetUp. It also stops
                 // the SecondsPerDivision write-back below from recursing into this setter.

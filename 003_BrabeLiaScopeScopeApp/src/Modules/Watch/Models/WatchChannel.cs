@@ -117,8 +117,9 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.Models
             get { return VariableInfo.Name; }
             set
             {
-                // This renames the shared info object, which is CommonSettings.EmptyVariableInfo
-                // when no variable is assigned.
+                // A channel with no variable gets an info of its own first, so the name does not
+                // rename the shared CommonSettings.EmptyVariableInfo of every other channel.
+                if (ReferenceEquals(this.VariableInfo, CommonSettings.EmptyVariableInfo)) this.variableInfo = new ScopeExtendedVariableInfo();
                 this.VariableInfo.Name = value;
                 this.RaisePropertyChanged(() => VariableName);
             }

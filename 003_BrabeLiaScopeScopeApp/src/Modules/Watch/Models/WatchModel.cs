@@ -154,18 +154,22 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.Models
     {
       // Trims or pads to the device limit, keeping the lower-indexed channels. With 8 channels and
       // a limit of 4, indices 4 to 7 are removed. With 2 channels, 2 empty channels are added.
+      // The list changes under the lock that Read and Write take to copy it on other threads.
       int newChannelCount = Host.ScopeInfo.MaxWachChannelCount;
-      if (Settings.Channels.Count > newChannelCount)
+      lock (channelsLock)
       {
-        Settings.Channels.RemoveRange(newChannelCount, Settings.Channels.Count - newChannelCount);
-      }
-      else if (Settings.Channels.Count < newChannelCount)
-      {
-        Settings.Channels.AddRange(Enumerable.Range(0, newChannelCount - Settings.Channels.Count).Select(_ => new WatchChannel(CommonSettings.EmptyVariableInfo)));
-      }
-      else
-      {
-        // pass
+        if (Settings.Channels.Count > newChannelCount)
+        {
+          Settings.Channels.RemoveRange(newChannelCount, Settings.Channels.Count - newChannelCount);
+        }
+        else if (Settings.Channels.Count < newChannelCount)
+        {
+          Settings.Channels.AddRange(Enumerable.Range(0, newChannelCount - Settings.Channels.Count).Select(_ => new WatchChannel(CommonSettings.EmptyVariableInfo)));
+        }
+        else
+        {
+          // pass
+        }
       }
     }
     #endregion
@@ -174,21 +178,23 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.Models
 
     private Timer autoReadTimer;
 
-    private bool autoReading;
+    private readonly object channelsLock = new object();
+
+    private int autoReading;
     private void AutoRead(object stateInfo)
     {
       // Timer callbacks run on the thread pool, so a tick can arrive while the previous read is
-      // still going. The flag makes such a tick skip rather than start a second read.
-      if (AllowAutoRead && Host.IsConnected && !autoReading)
+      // still going. The flag, taken atomically, makes such a tick skip rather than start a
+      // second read.
+      if (AllowAutoRead && Host.IsConnected && Interlocked.Exchange(ref autoReading, 1) == 0)
       {
-        autoReading = true;
         try
         {
           Read();
         }
         finally
         {
-          autoReading = false;
+          autoReading = 0;
         }
       }
     }
@@ -199,7 +205,12 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.Models
     public void Write()
     {
       // The values are copied first, so each write uses what was selected when Write began.
-      var writeData = Settings.Channels
+      WatchChannel[] channels;
+      lock (channelsLock)
+      {
+        channels = Settings.Channels.ToArray();
+      }
+      var writeData = channels
                        .Where(c => c.IsSelectedToWrite)
                        .Select(c => new
                        {
@@ -227,7 +238,12 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.Models
 
     public void Read()
     {
-      var readData = Settings.Channels.Where(c => c.IsSelectedToRead)
+      WatchChannel[] channels;
+      lock (channelsLock)
+      {
+        channels = Settings.Channels.ToArray();
+      }
+      var readData = channels.Where(c => c.IsSelectedToRead)
                                       .Select(c => new
                                       {
                                         Channel = c,

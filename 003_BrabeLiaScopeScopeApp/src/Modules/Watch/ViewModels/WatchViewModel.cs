@@ -261,8 +261,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
 
         private bool CanExecuteWrite()
         {
-            // Allowed only while connected and when no write task is in the Running state.
-            return model.Host.IsConnected && (writeTask == null || writeTask.Status != TaskStatus.Running);
+            // Allowed only while connected and when no write task is waiting or running.
+            return model.Host.IsConnected && (writeTask == null || writeTask.IsCompleted);
         }
 
         #endregion
@@ -290,8 +290,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
         private bool CanExecuteRead()
         {
             // Manual read is off while auto-read is on, while disconnected, or while a previous
-            // read is running.
-            return model.Host.IsConnected && !model.AllowAutoRead && (readTask == null || readTask.Status != TaskStatus.Running);
+            // read is waiting or running.
+            return model.Host.IsConnected && !model.AllowAutoRead && (readTask == null || readTask.IsCompleted);
         }
 
         #endregion
