@@ -21,8 +21,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
         int readTimerLock;
         int writeTimerLock;
 
-        private readonly object casheDictionaryLock = new object();
-        private Dictionary<string, Cashe> casheDictionary = new Dictionary<string, Cashe>();
+        private readonly object cacheDictionaryLock = new object();
+        private Dictionary<string, Cache> cacheDictionary = new Dictionary<string, Cache>();
 
         #region constructors
 
@@ -83,21 +83,21 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
         {
             // Caches survive only when their variable info is unchanged. Others are dropped and
             // recreated on first access.
-            var newDictionary = new Dictionary<string, Cashe>(host.CommonSettings.VariableInfos.Count);
+            var newDictionary = new Dictionary<string, Cache>(host.CommonSettings.VariableInfos.Count);
             foreach (var info in host.CommonSettings.VariableInfos)
             {
-                Cashe oldCashe;
+                Cache oldCache;
 
-                if (casheDictionary.TryGetValue(info.Name, out oldCashe) &&
-                    info == oldCashe.Info)
+                if (cacheDictionary.TryGetValue(info.Name, out oldCache) &&
+                    info == oldCache.Info)
                 {
-                    newDictionary[info.Name] = oldCashe;
+                    newDictionary[info.Name] = oldCache;
                 }
             }
 
-            lock (casheDictionaryLock)
+            lock (cacheDictionaryLock)
             {
-                casheDictionary = newDictionary;
+                cacheDictionary = newDictionary;
             }
 
             // Every name is raised so bindings re-query values after the variable set changes.
@@ -134,16 +134,16 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
             if (Interlocked.CompareExchange(ref readTimerLock, 1, 0) != 0)
                 return;
 
-            Cashe[] localCollection;
-            lock (casheDictionaryLock)
-                localCollection = casheDictionary.Select(p => p.Value).Where(c => c.ToBeUpdated).ToArray();
+            Cache[] localCollection;
+            lock (cacheDictionaryLock)
+                localCollection = cacheDictionary.Select(p => p.Value).Where(c => c.ToBeUpdated).ToArray();
 
-            foreach (var cashe in localCollection)
+            foreach (var cache in localCollection)
             {
                 if (!host.IsConnected)
                     break;
 
-                var info = cashe.Info;
+                var info = cache.Info;
 
                 object newValue = null;
                 try
@@ -161,13 +161,13 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
 
                 // A null here means the read threw. The old value stays, and unchanged values
                 // raise no notification.
-                if (newValue != null && !Equals(cashe.Value, newValue))
+                if (newValue != null && !Equals(cache.Value, newValue))
                 {
-                    cashe.Value = newValue;
+                    cache.Value = newValue;
                     // The flag clears only after a change. The binding re-reads through
                     // TryGetMember after the notification, which sets it again, so shown variables
                     // keep being polled.
-                    cashe.ToBeUpdated = false;
+                    cache.ToBeUpdated = false;
 
                     DispatcherHelper.UIDispatcher.BeginInvoke(new Action(() => { RaisePropertyChanged(info.Name); }));
                 }
@@ -182,20 +182,20 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
             if (Interlocked.CompareExchange(ref writeTimerLock, 1, 0) != 0)
                 return;
 
-            Cashe[] localCollection;
-            lock (casheDictionaryLock)
-                localCollection = casheDictionary.Select(p => p.Value).Where(c => c.PendingValue != null).ToArray();
+            Cache[] localCollection;
+            lock (cacheDictionaryLock)
+                localCollection = cacheDictionary.Select(p => p.Value).Where(c => c.PendingValue != null).ToArray();
 
-            foreach (var cashe in localCollection)
+            foreach (var cache in localCollection)
             {
                 // Only the latest value entered since the last 100 ms tick is written. It is taken
                 // and cleared in one step, so an entry made meanwhile waits for the next tick.
-                var pendingValue = Interlocked.Exchange(ref cashe.PendingValue, null);
+                var pendingValue = Interlocked.Exchange(ref cache.PendingValue, null);
 
                 if (!host.IsConnected)
                     break;
 
-                var info = cashe.Info;
+                var info = cache.Info;
 
                 var targetValue = Convert.ToDouble(pendingValue);
 
@@ -220,9 +220,9 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
                 }
                 catch { }
 
-                if (actualValue != null && !Equals(cashe.Value, actualValue))
+                if (actualValue != null && !Equals(cache.Value, actualValue))
                 {
-                    cashe.Value = actualValue;
+                    cache.Value = actualValue;
 
                     DispatcherHelper.UIDispatcher.BeginInvoke(new Action(() => { RaisePropertyChanged(info.Name); }));
                 }
@@ -246,11 +246,11 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
                 return false;
             }
 
-            var cashe = EnsureGetCashe(info);
+            var cache = EnsureGetCache(info);
 
-            result = cashe.Value;
+            result = cache.Value;
             // Marks the variable as shown so the read timer polls it.
-            cashe.ToBeUpdated = true;
+            cache.ToBeUpdated = true;
 
             return true;
         }
@@ -282,37 +282,37 @@ namespace BrabeLia.Scope.ScopeApp.Modules.CustomControlPanel.ViewModels
                 return false;
             }
 
-            var cashe = EnsureGetCashe(info);
+            var cache = EnsureGetCache(info);
 
             // The write is deferred to the write timer, and a later entry before the tick replaces
             // this one.
-            cashe.PendingValue = parsedValue;
+            cache.PendingValue = parsedValue;
 
             return true;
         }
 
-        private Cashe EnsureGetCashe(ScopeExtendedVariableInfo info)
+        private Cache EnsureGetCache(ScopeExtendedVariableInfo info)
         {
-            Cashe cashe;
+            Cache cache;
             
 
             // The lock is taken only on a miss, and the key is checked again inside it.
-            if (!casheDictionary.TryGetValue(info.Name, out cashe))
+            if (!cacheDictionary.TryGetValue(info.Name, out cache))
             {
-                lock (casheDictionaryLock)
+                lock (cacheDictionaryLock)
                 {
-                    if (!casheDictionary.TryGetValue(info.Name, out cashe))
+                    if (!cacheDictionary.TryGetValue(info.Name, out cache))
                     {
-                        cashe = new Cashe { Info = info };
-                        casheDictionary[info.Name] = cashe;
+                        cache = new Cache { Info = info };
+                        cacheDictionary[info.Name] = cache;
                     }
                 }
             }
 
-            return cashe;
+            return cache;
         }
 
-        private class Cashe
+        private class Cache
         {
             public ScopeExtendedVariableInfo Info { get; set; }
 

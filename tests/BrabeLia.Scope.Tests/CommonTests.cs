@@ -72,19 +72,19 @@ namespace BrabeLia.Scope.Tests
         [InlineData(1e27, 4, "1.000E27")]
         public void EngineeringNotationWritesThePrefix(double value, int significance, string expected)
         {
-            Assert.Equal(expected, EnginearingNotation.ToString(value, significance));
+            Assert.Equal(expected, EngineeringNotation.ToString(value, significance));
         }
 
         [Fact]
         public void EngineeringNotationParsesThePrefix()
         {
-            Assert.True(EnginearingNotation.TryParse("1.5k", out var kilo));
+            Assert.True(EngineeringNotation.TryParse("1.5k", out var kilo));
             Assert.Equal(1500, kilo);
-            Assert.True(EnginearingNotation.TryParse("20m", out var milli));
+            Assert.True(EngineeringNotation.TryParse("20m", out var milli));
             Assert.Equal(0.02, milli, 12);
-            Assert.True(EnginearingNotation.TryParse("7", out var plain));
+            Assert.True(EngineeringNotation.TryParse("7", out var plain));
             Assert.Equal(7, plain);
-            Assert.False(EnginearingNotation.TryParse("1.5x", out var bad));
+            Assert.False(EngineeringNotation.TryParse("1.5x", out var bad));
             Assert.Equal(0, bad);
 
             // The text ToString writes reads back under a culture whose decimal mark is a comma.
@@ -92,7 +92,7 @@ namespace BrabeLia.Scope.Tests
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             try
             {
-                Assert.True(EnginearingNotation.TryParse(EnginearingNotation.ToString(0.0123, 3), out var comma));
+                Assert.True(EngineeringNotation.TryParse(EngineeringNotation.ToString(0.0123, 3), out var comma));
                 Assert.Equal(0.0123, comma, 12);
             }
             finally

@@ -50,13 +50,13 @@ namespace BrabeLia.Scope.Tests
 
                 Assert.True(model.IsViewerMode);
                 Assert.Equal(60, model.Settings.Time.RecordLength);
-                Assert.Equal(60, model.BufferdSettings.Time.RecordLength);
+                Assert.Equal(60, model.BufferedSettings.Time.RecordLength);
 
                 model.ExitViewerMode();
 
                 Assert.False(model.IsViewerMode);
                 Assert.Same(host.ProjectSettings.GetSettings<ScopeSettings>(), model.Settings);
-                Assert.Equal(101, model.BufferdSettings.Time.RecordLength);
+                Assert.Equal(101, model.BufferedSettings.Time.RecordLength);
             }
         }
 
@@ -95,7 +95,7 @@ namespace BrabeLia.Scope.Tests
             using (var host = new ScopeAppHost())
             using (var model = RunWithFailingAutosave(host, ScopeTimeMode.Realtime))
             {
-                Assert.True(SpinWait.SpinUntil(() => model.BufferdSettings.Save.AutoSave, 5000));
+                Assert.True(SpinWait.SpinUntil(() => model.BufferedSettings.Save.AutoSave, 5000));
                 Assert.True(model.IsRunning);
             }
         }

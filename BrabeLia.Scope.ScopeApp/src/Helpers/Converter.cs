@@ -48,7 +48,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers
                 // A non-integer parameter yields 0 digits rather than the default 3.
                 int.TryParse((string) parameter, out numberOfDigits);
             }
-            return EnginearingNotation.ToString(from, numberOfDigits);
+            return EngineeringNotation.ToString(from, numberOfDigits);
         }
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
@@ -56,7 +56,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers
             double val;
             // UnsetValue tells the binding to leave the source unchanged when the text is not
             // valid engineering notation.
-            return EnginearingNotation.TryParse(to, out val) ? val : DependencyProperty.UnsetValue;
+            return EngineeringNotation.TryParse(to, out val) ? val : DependencyProperty.UnsetValue;
         }
     }
 

@@ -167,12 +167,12 @@ namespace BrabeLia.Scope.ScopeApp.Helpers
                 var clipInsideCount = clipEndIndex - clipStartIndex + 1;
 
                 // ※最適化処理
-                var clipp = s.Skip(clipStartIndex).Take(clipInsideCount);
+                var visibleSource = s.Skip(clipStartIndex).Take(clipInsideCount);
                 var clippingRect = this.GetClippingRect();
-                var pixelsPerDataPoint = clippingRect.Width;
+                var clipWidth = clippingRect.Width;
                 // Whole samples per screen pixel, truncated; e.g. 50000 visible samples on an 800
                 // pixel wide area give 62.
-                var pointsPerPixel = (int)(clipInsideCount / pixelsPerDataPoint);
+                var pointsPerPixel = (int)(clipInsideCount / clipWidth);
 
                 // データ・表示範囲・間引き間隔が変わっていなければ更新しない
                 if (!isDataUpdated &&
@@ -195,7 +195,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers
                     // X of the first clipped sample, so points keep their true position after
                     // skipping.
                     double x = startX + clipStartIndex * tickX;
-                    plist = clipp.Select(y =>
+                    plist = visibleSource.Select(y =>
                     {
                         var p = new DataPoint(x, y);
                         x += tickX;
@@ -208,7 +208,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers
                     System.Func<int, double> iToX = i => startX + (clipStartIndex + i) * tickX;
                     // Each sample index inside the clip is mapped back to its absolute X through
                     // clipStartIndex.
-                    plist = Decimate(clipp, pointsPerPixel, iToX);
+                    plist = Decimate(visibleSource, pointsPerPixel, iToX);
                 }
             }
 
@@ -248,14 +248,14 @@ namespace BrabeLia.Scope.ScopeApp.Helpers
             var minValue = firstSource;
             var maxValue = firstSource;
 
-            var pos = 0.0;
+            var y = 0.0;
 
             using (var dp = source.GetEnumerator())
             {
                 // とりあえずnext
                 while (dp.MoveNext())
                 {
-                    pos = dp.Current;
+                    y = dp.Current;
 
                     // 区間内の位置が0なら区間の初回
                     if (newLocalIndex == 0)
@@ -263,28 +263,28 @@ namespace BrabeLia.Scope.ScopeApp.Helpers
                         // Each bucket of span samples always emits its first sample, then its
                         // extremes in time order, then its last sample, so at most four points per
                         // bucket keep the envelope visible.
-                        yield return new DataPoint(iToX(newAbsoluteIndex), pos);
+                        yield return new DataPoint(iToX(newAbsoluteIndex), y);
 
                         // 区間の開始位置・最小値・最大値をリセット
                         oldAbsoluteIndex = newAbsoluteIndex;
                         minLocalIndex = 0;
-                        minValue = pos;
+                        minValue = y;
                         maxLocalIndex = 0;
-                        maxValue = pos;
+                        maxValue = y;
                     }
                     else
                     {
                         // 最小値・最大値の更新
-                        if (pos < minValue)
+                        if (y < minValue)
                         {
                             minLocalIndex = newLocalIndex;
-                            minValue = pos;
+                            minValue = y;
                         }
 
-                        if (pos > maxValue)
+                        if (y > maxValue)
                         {
                             maxLocalIndex = newLocalIndex;
-                            maxValue = pos;
+                            maxValue = y;
                         }
                     }
 
@@ -332,7 +332,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers
                     }
 
                     // 最後は必ず値を入れる
-                    yield return new DataPoint(iToX(newAbsoluteIndex - 1), pos);
+                    yield return new DataPoint(iToX(newAbsoluteIndex - 1), y);
 
                     // リセット後にnextへ戻る
                     newLocalIndex = 0;
@@ -381,7 +381,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers
             }
 
             // 最後は必ず値を入れる
-            yield return new DataPoint(iToX(newAbsoluteIndex - 1), pos);
+            yield return new DataPoint(iToX(newAbsoluteIndex - 1), y);
         }
     }
 }

@@ -161,13 +161,13 @@ namespace BrabeLia.Scope.ScopeApp.Models
 
         public static void Save(string fileName, ProjectSettings setting)
         {
-            String tmpStr = setting.Common.VariableInfoFile.Path;
-            if (!String.IsNullOrEmpty(tmpStr))
+            String variableInfoFilePath = setting.Common.VariableInfoFile.Path;
+            if (!String.IsNullOrEmpty(variableInfoFilePath))
             {
                 // The path is stored relative to the project folder so the project can move with
                 // its definition file, and it is restored after writing so the in-memory object
                 // keeps the absolute path.
-                setting.Common.VariableInfoFile.Path = GetRelativePath(tmpStr, Path.GetDirectoryName(fileName));
+                setting.Common.VariableInfoFile.Path = GetRelativePath(variableInfoFilePath, Path.GetDirectoryName(fileName));
             }
 
             try
@@ -182,7 +182,7 @@ namespace BrabeLia.Scope.ScopeApp.Models
             {
                 // Also restored when serialization throws, so a later save starts from the
                 // absolute path again.
-                setting.Common.VariableInfoFile.Path = tmpStr;
+                setting.Common.VariableInfoFile.Path = variableInfoFilePath;
             }
         }
 
@@ -199,12 +199,12 @@ namespace BrabeLia.Scope.ScopeApp.Models
             setting.Scope.Relink(setting.Common.VariableInfos);
             setting.Watch.Relink(setting.Common.VariableInfos);
 
-            var variableinfofilePath = setting.Common.VariableInfoFile.Path;
-            if (!string.IsNullOrEmpty(variableinfofilePath) && !Path.IsPathRooted(variableinfofilePath))
+            var variableInfoFilePath = setting.Common.VariableInfoFile.Path;
+            if (!string.IsNullOrEmpty(variableInfoFilePath) && !Path.IsPathRooted(variableInfoFilePath))
             {
                 // A relative path is resolved against the project file's folder, reversing what
                 // Save stores.
-                setting.Common.VariableInfoFile.Path = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fileName), variableinfofilePath));
+                setting.Common.VariableInfoFile.Path = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fileName), variableInfoFilePath));
             }
 
             return setting;

@@ -111,7 +111,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         /// </summary>
         private void host_Connected(object sender, EventArgs e)
         {
-            this.Status = string.Join(", ", "Connected", this.host.CpuInfo, this.host.ScopeInfo, this.GetScoepBaseClockString());
+            this.Status = string.Join(", ", "Connected", this.host.CpuInfo, this.host.ScopeInfo, this.GetScopeBaseClockString());
         }
 
         /// <summary>
@@ -331,7 +331,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                     {
                         // The failure is not rethrown. Status reports it and the next tick tries
                         // again.
-                        this.Status = string.Join(", ", "Disconnected", this.host.ScopeInfo, this.GetScoepBaseClockString());
+                        this.Status = string.Join(", ", "Disconnected", this.host.ScopeInfo, this.GetScopeBaseClockString());
                     }
                 }
             }
@@ -360,7 +360,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         /// For example, ActualScopeBaseClock 48000000 gives "Clock: 48MHz", and null gives "Clock:
         /// unknown".
         /// </summary>
-        private string GetScoepBaseClockString()
+        private string GetScopeBaseClockString()
         {
             int? clock = this.host.ActualScopeBaseClock;
 
@@ -722,7 +722,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             get
             {
                 return this.updateVariablesCommand ??
-                    (this.updateVariablesCommand = new RelayCommand(this.ExecuteUpdateVariablesCommand));
+                    (this.updateVariablesCommand = new RelayCommand(this.ExecuteUpdateVariables));
             }
         }
 
@@ -730,7 +730,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         /// Reloads the current variable file in place. If there is no path, the file is missing, or
         /// the reload fails, the user is asked to pick a file instead.
         /// </summary>
-        private void ExecuteUpdateVariablesCommand()
+        private void ExecuteUpdateVariables()
         {
             string currentPath = this.host.ProjectSettings.Common.VariableInfoFile.Path;
 

@@ -52,8 +52,8 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         private LinearAxis yDisplayAxis;
         private LinearAxis yTopSideAxis;
         private LinearAxis xDisplayAxis;
-        private LinearAxis xRightSideAxis;
         private LinearAxis xLeftSideAxis;
+        private LinearAxis xRightSideAxis;
         private LinearAxis xAxis;
 
         private LineAnnotation cursorX1;
@@ -342,9 +342,9 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                 IsZoomEnabled = false,
             };
 
-            xRightSideAxis = new LinearAxis
+            xLeftSideAxis = new LinearAxis
             {
-                Key = "XRightSideAxis",
+                Key = "XLeftSideAxis",
                 Position = AxisPosition.Bottom,
                 StartPosition = 0,
                 EndPosition = 0.02,
@@ -355,9 +355,9 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                 IsZoomEnabled = false,
             };
 
-            xLeftSideAxis = new LinearAxis
+            xRightSideAxis = new LinearAxis
             {
-                Key = "XLeftSideAxis",
+                Key = "XRightSideAxis",
                 Position = AxisPosition.Bottom,
                 StartPosition = 0.98,
                 EndPosition = 1,
@@ -405,8 +405,8 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             PlotModel.Axes.Add(yDisplayAxis);
             PlotModel.Axes.Add(yTopSideAxis);
             PlotModel.Axes.Add(xDisplayAxis);
-            PlotModel.Axes.Add(xRightSideAxis);
             PlotModel.Axes.Add(xLeftSideAxis);
+            PlotModel.Axes.Add(xRightSideAxis);
             PlotModel.Axes.Add(xAxis);
 
             cursorX1 = new LineAnnotation
@@ -419,7 +419,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                 X = 0.2,
                 StrokeThickness = 1.5,
             };
-            RegisterCusorMouseEvent(cursorX1, CursorX1MoveAction);
+            RegisterCursorMouseEvent(cursorX1, CursorX1MoveAction);
 
             cursorX2 = new LineAnnotation
             {
@@ -431,7 +431,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                 X = 0.8,
                 StrokeThickness = 1.5,
             };
-            RegisterCusorMouseEvent(cursorX2, CursorX2MoveAction);
+            RegisterCursorMouseEvent(cursorX2, CursorX2MoveAction);
 
             cursorY1 = new LineAnnotation
             {
@@ -443,7 +443,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                 Y = 0.2,
                 StrokeThickness = 1.5,
             };
-            RegisterCusorMouseEvent(cursorY1, CursorY1MoveAction);
+            RegisterCursorMouseEvent(cursorY1, CursorY1MoveAction);
 
             cursorY2 = new LineAnnotation
             {
@@ -455,7 +455,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                 Y = 0.8,
                 StrokeThickness = 1.5,
             };
-            RegisterCusorMouseEvent(cursorY2, CursorY2MoveAction);
+            RegisterCursorMouseEvent(cursorY2, CursorY2MoveAction);
 
             // This arrow points down from the top strip at the trigger time.
             cursorXt = new ArrowAnnotation
@@ -474,7 +474,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             // This arrow sits in the right-hand strip, pointing left at the trigger level.
             cursorYt = new ArrowAnnotation
             {
-                XAxisKey = xLeftSideAxis.Key,
+                XAxisKey = xRightSideAxis.Key,
                 YAxisKey = yDisplayAxis.Key,
                 LineStyle = LineStyle.Solid,
                 StrokeThickness = 2,
@@ -495,7 +495,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             };
         }
 
-        private static void RegisterCusorMouseEvent(LineAnnotation line, Action<DataPoint> moveAction)
+        private static void RegisterCursorMouseEvent(LineAnnotation line, Action<DataPoint> moveAction)
         {
             line.MouseDown += (sender, e) =>
             {
@@ -742,17 +742,17 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             // channels, so a mismatch in channel count cannot index past any of them.
             var length = Math.Min(
                 Math.Min(model.WaveData.Count, PlotModel.Series.Count),
-                model.BufferdSettings.Channels.Count);
+                model.BufferedSettings.Channels.Count);
             for (int i = 0; i < length; i++)
             {
                 var data = model.WaveData[i];
                 var line = PlotModel.Series[i] as ScopeLineSeries;
-                var channel = model.BufferdSettings.Channels[i];
+                var channel = model.BufferedSettings.Channels[i];
 
                 line.PointsSource = data;
                 // Sampling period is held in microseconds, and the series needs the time step in
                 // seconds.
-                line.PointsSourceTickX = model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+                line.PointsSourceTickX = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
                 line.Title = $"CH{i + 1}: {channel.VariableInfo.ActualName}";
             }
 
@@ -767,8 +767,8 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
 
         private void UpdateDataLengthSeconds()
         {
-            var recordLength = model.BufferdSettings.Time.RecordLength;
-            var period = model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+            var recordLength = model.BufferedSettings.Time.RecordLength;
+            var period = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
             // Duration runs from the first sample to the last, so there is one period fewer than
             // there are samples. For example, 1000 samples at 10 µs span 9.99 ms.
             DataLengthSeconds = (recordLength - 1) * period;
@@ -791,7 +791,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             // window is kept. The line then runs to the plot border instead of stopping at the
             // last inside point.
             const int samplingPeriodMargin = 1;
-            var samplingPeriod = model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+            var samplingPeriod = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
             xAxis.FilterMinValue = xAxis.Minimum - samplingPeriod * samplingPeriodMargin;
             xAxis.FilterMaxValue = xAxis.Maximum + samplingPeriod * samplingPeriodMargin;
 
@@ -829,12 +829,12 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
 
         public void UpdateChartTopText()
         {
-            var period = model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+            var period = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
             // The screen shows 10 horizontal divisions, so one division is a tenth of the visible
             // span.
             var timeDiv = (xAxis.Maximum - xAxis.Minimum) * 0.1;
-            ChartTopText = $"{(!double.IsNaN(timeDiv) ? Common.EnginearingNotation.ToString(timeDiv) : "---")}s/div, " +
-                           $"{Common.EnginearingNotation.ToString(period)}s/S, " +
+            ChartTopText = $"{(!double.IsNaN(timeDiv) ? Common.EngineeringNotation.ToString(timeDiv) : "---")}s/div, " +
+                           $"{Common.EngineeringNotation.ToString(period)}s/S, " +
                            $"{GetStatusString(model.RunStatus)}";
         }
 
@@ -845,23 +845,23 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             // A hidden cursor makes its value NaN, which carries through dX and 1/dX, so those
             // show "---".
             double deltaX = (x1 - x2);
-            ChartBottomText = $"X1={(!double.IsNaN(x1) ? Common.EnginearingNotation.ToString(x1) : "---")}s, " +
-                              $"X2={(!double.IsNaN(x2) ? Common.EnginearingNotation.ToString(x2) : "---")}s, " +
-                              $"dX={(!double.IsNaN(deltaX) ? Common.EnginearingNotation.ToString(deltaX) : "---")}s, " +
-                              $"1/dX={(!double.IsNaN(deltaX) ? Common.EnginearingNotation.ToString(1 / deltaX) : "---")}Hz";
+            ChartBottomText = $"X1={(!double.IsNaN(x1) ? Common.EngineeringNotation.ToString(x1) : "---")}s, " +
+                              $"X2={(!double.IsNaN(x2) ? Common.EngineeringNotation.ToString(x2) : "---")}s, " +
+                              $"dX={(!double.IsNaN(deltaX) ? Common.EngineeringNotation.ToString(deltaX) : "---")}s, " +
+                              $"1/dX={(!double.IsNaN(deltaX) ? Common.EngineeringNotation.ToString(1 / deltaX) : "---")}Hz";
         }
 
         public IEnumerable<double> GetCursorX1Values()
         {
             // The fraction is mapped to the nearest sample index. For example, position 0.25 over
             // 1001 samples gives index 250. A channel shorter than that index reports NaN.
-            var x1Index = (int)Math.Round(CursorX1Position * (model.BufferdSettings.Time.RecordLength - 1));
+            var x1Index = (int)Math.Round(CursorX1Position * (model.BufferedSettings.Time.RecordLength - 1));
             return model.WaveData.Select(data => x1Index < data.Count ? data[x1Index] : double.NaN);
         }
 
         public IEnumerable<double> GetCursorX2Values()
         {
-            var x2Index = (int)Math.Round(CursorX2Position * (model.BufferdSettings.Time.RecordLength - 1));
+            var x2Index = (int)Math.Round(CursorX2Position * (model.BufferedSettings.Time.RecordLength - 1));
             return model.WaveData.Select(data => x2Index < data.Count ? data[x2Index] : double.NaN);
         }
 

@@ -407,7 +407,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         {
             foreach (WatchChannel channel in channels)
             {
-                if (IsFormatableChannel(channel))
+                if (IsFormattableChannel(channel))
                 {
                     channel.Format = WatchValueFormat.Binary;
                 }
@@ -418,7 +418,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         {
             // Enabled when at least one selected channel can be formatted; an empty selection
             // gives false.
-            return channels != null && !channels.Cast<WatchChannel>().All(c => !IsFormatableChannel(c));
+            return channels != null && !channels.Cast<WatchChannel>().All(c => !IsFormattableChannel(c));
         }
         #endregion
 
@@ -440,7 +440,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         {
             foreach (WatchChannel channel in channels)
             {
-                if (IsFormatableChannel(channel))
+                if (IsFormattableChannel(channel))
                 {
                     channel.Format = WatchValueFormat.Hexadecimal;
                 }
@@ -450,7 +450,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         private bool CanExecuteSetChannelsFormatToHexadecimalCommand(IEnumerable channels)
         {
             // Same rule as binary: at least one formattable channel must be selected.
-            return channels != null && !channels.Cast<WatchChannel>().All(c => !IsFormatableChannel(c));
+            return channels != null && !channels.Cast<WatchChannel>().All(c => !IsFormattableChannel(c));
         }
         #endregion
 
@@ -458,7 +458,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         /// Binary and hex apply only to a channel with a real variable whose type is not Float;
         /// decimal has no such limit.
         /// </summary>
-        private bool IsFormatableChannel(WatchChannel channel)
+        private bool IsFormattableChannel(WatchChannel channel)
         {
             return channel != null && channel.VariableInfo != CommonSettings.EmptyVariableInfo &&
                 channel.VariableInfo.ActualType != ScopeDataType.Float;

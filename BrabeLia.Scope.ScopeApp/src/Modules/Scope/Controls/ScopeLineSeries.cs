@@ -256,7 +256,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Controls
                 // reaches the edge. The clamp keeps the index inside the source.
                 var clipEndIndex = Math.Min((int)Math.Ceiling((XAxis.ActualMaximum - startX) / tickX), sourceCount - 1);
                 var clipInsideCount = clipEndIndex - clipStartIndex + 1;
-                var yToX = new Func<int, double>(i => startX + (clipStartIndex + i) * tickX);
+                var indexToX = new Func<int, double>(i => startX + (clipStartIndex + i) * tickX);
 
                 var visibleSource = ringSource.Skip(clipStartIndex).Take(clipInsideCount);
                 var clipWidth = GetClippingRect().Width;
@@ -313,7 +313,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Controls
                     }
                     else
                     {
-                        points = Decimate(visibleSource, pointsPerPixel, yToX);
+                        points = Decimate(visibleSource, pointsPerPixel, indexToX);
                     }
                 }
                 else

@@ -47,11 +47,11 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
         /// Settings that match WaveData; the display should scale with these, not with Settings,
         /// which may have been edited since the capture.
         /// </summary>
-        private ScopeSettings bufferdSettings = new ScopeSettings();
-        public ScopeSettings BufferdSettings {
-            get { return bufferdSettings; }
+        private ScopeSettings bufferedSettings = new ScopeSettings();
+        public ScopeSettings BufferedSettings {
+            get { return bufferedSettings; }
             private set {
-                Set(() => BufferdSettings, ref bufferdSettings, value);
+                Set(() => BufferedSettings, ref bufferedSettings, value);
             }
         }
 
@@ -118,7 +118,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
             this.Host = host;
             this.Settings = host.ProjectSettings.GetSettings<ScopeSettings>();
             this.backupSettings = Settings;
-            BufferdSettings = Copy.DeepCopy(Settings);
+            BufferedSettings = Copy.DeepCopy(Settings);
 
             Host.Connected += Host_Connected;
             Host.Disconnected += Host_Disconnected;
@@ -162,10 +162,10 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                     data.Clear();
                 }
 
-                bufferdSettings = Copy.DeepCopy(Settings);
+                bufferedSettings = Copy.DeepCopy(Settings);
                 waveData = nextData;
             }
-            RaisePropertyChanged(() => BufferdSettings);
+            RaisePropertyChanged(() => BufferedSettings);
             RaisePropertyChanged(() => WaveData);
         }
 
@@ -258,7 +258,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                         isRequestedSetUp = false;
                         RunStatus = ScopeRunStatus.Configuring;
                         bufferedSettings = Copy.DeepCopy(Settings);
-                        SetScopeSetttings(Host.ScopeBox, Host.CpuInfo, bufferedSettings);
+                        SetScopeSettings(Host.ScopeBox, Host.CpuInfo, bufferedSettings);
                     }
 
                     if (isRequestedStop) break;
@@ -290,7 +290,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                     RunStatus = ScopeRunStatus.Transferring;
 
                     var datas = new List<IEnumerable<double>>(bufferedSettings.Channels.Count);
-                    // The box holds the capturable channels in the slots SetScopeSetttings gave
+                    // The box holds the capturable channels in the slots SetScopeSettings gave
                     // them, counted over the capturable channels only.
                     int slot = 0;
                     for (int i = 0; i < bufferedSettings.Channels.Count; i++) {
@@ -335,13 +335,13 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                         datas.Clear();
 
                         if (bufferedSettings != null) {
-                            bufferdSettings = bufferedSettings;
+                            this.bufferedSettings = bufferedSettings;
                         }
                         waveData = nextData;
                     }
 
                     Error = null;
-                    RaisePropertyChanged(() => BufferdSettings);
+                    RaisePropertyChanged(() => BufferedSettings);
                     RaisePropertyChanged(() => WaveData);
 
                     // Single trigger mode stops after one completed capture, also when its
@@ -391,10 +391,10 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                                     nextData[c].Clear();
                                     nextData[c].AddRange(Enumerable.Repeat(double.NaN, bufferedSettings.Time.RecordLength));
                                 }
-                                bufferdSettings = bufferedSettings;
+                                this.bufferedSettings = bufferedSettings;
                                 waveData = nextData;
                             }
-                            RaisePropertyChanged(() => BufferdSettings);
+                            RaisePropertyChanged(() => BufferedSettings);
                             RaisePropertyChanged(() => WaveData);
                             // Made after the new ring is published, so a failing autosave leaves
                             // the run recording without logging.
@@ -432,7 +432,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
             }
         }
 
-        private static void SetScopeSetttings(ScopeBox box, CpuInfo cpuInfo, ScopeSettings settings) {
+        private static void SetScopeSettings(ScopeBox box, CpuInfo cpuInfo, ScopeSettings settings) {
             // Device takes the sampling time in units of 10 µs; e.g. 100 µs is sent as 10, and
             // anything under 10 µs becomes 0.
             box.SetSamplingTime(settings.Time.SamplingPeriodMicrosecond / 10);
@@ -458,14 +458,14 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
         /// so one capture is saved even if another is published meanwhile.
         /// </summary>
         public void SaveWaveData(string path) {
-            ScopeWaveData.Save(path, new ScopeWaveData(BufferdSettings, WaveData));
+            ScopeWaveData.Save(path, new ScopeWaveData(BufferedSettings, WaveData));
         }
 
         public void LoadWaveData(string path) {
             var loaded = ScopeWaveData.Load(path);
 
             Settings = loaded.Settings;
-            BufferdSettings = Copy.DeepCopy(loaded.Settings);
+            BufferedSettings = Copy.DeepCopy(loaded.Settings);
             WaveDataRingIndex = 0;
             WaveData = loaded.WaveData;
             // Viewer mode keeps Run and host setting changes from replacing the loaded capture.
@@ -485,7 +485,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
                 data.Clear();
             }
 
-            BufferdSettings = Copy.DeepCopy(Settings);
+            BufferedSettings = Copy.DeepCopy(Settings);
             WaveData = nextData;
         }
     }

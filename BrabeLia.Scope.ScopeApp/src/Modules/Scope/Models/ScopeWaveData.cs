@@ -52,7 +52,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
             var settings = scopeWaveData.Settings;
             var waveData = scopeWaveData.WaveData;
 
-            var csvFormatting = Enumerable.Concat(
+            var csvHeader = Enumerable.Concat(
                 new[] { "(time)" },
                 settings.Channels.Select(c => c.VariableInfo.ActualName));
             // Writes one row per index up to RecordLength. Time is i times the period in seconds,
@@ -64,7 +64,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
                     waveData.Select(data => (i < data.Count) ? data[i] : double.NaN)
                     ).Select(v => v.ToString("r", System.Globalization.NumberFormatInfo.InvariantInfo)));
             var lines = Enumerable.Concat(
-                new[] { csvFormatting },
+                new[] { csvHeader },
                 csvRecords)
                 .Select(s => String.Join(",", s));
 
@@ -89,11 +89,11 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
             var csvRecords = File.ReadLines(path + ".csv")
                 .Select(line => line.Split(','));
             // The first line is the header: "(time)" and then one name per channel.
-            var csvFormatting = csvRecords.ElementAt(0);
+            var csvHeader = csvRecords.ElementAt(0);
 
             var records = csvRecords.Skip(1);
 
-            var headerName = csvFormatting.Skip(1).GetEnumerator();
+            var headerName = csvHeader.Skip(1).GetEnumerator();
             var channels = settings.Channels.GetEnumerator();
             // Names are matched to channels by position and stop at the shorter list. A name that
             // differs from the variable name becomes its alias.

@@ -52,7 +52,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
                 xmlSerializer.Serialize(streamWriter, Settings);
             }
 
-            var csvFormatting = Enumerable.Concat(
+            var csvHeader = Enumerable.Concat(
                 new[] { "(time)" },
                 Settings.Channels.Select(c => c.VariableInfo.ActualName));
 
@@ -65,7 +65,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
                 previousWriter.Dispose();
             }
 
-            writer.WriteLine(String.Join(",", csvFormatting));
+            writer.WriteLine(String.Join(",", csvHeader));
 
             // The time column restarts at zero in each new file.
             index = 0;

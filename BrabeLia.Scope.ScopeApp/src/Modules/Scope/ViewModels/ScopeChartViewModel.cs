@@ -206,8 +206,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
         private readonly LinearAxis yDisplayAxis;
         private readonly LinearAxis yTopSideAxis;
         private readonly LinearAxis xDisplayAxis;
-        private readonly LinearAxis xRightSideAxis;
         private readonly LinearAxis xLeftSideAxis;
+        private readonly LinearAxis xRightSideAxis;
         private readonly LinearAxis xAxis;
 
         #endregion
@@ -316,9 +316,9 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                 IsZoomEnabled = false,
             };
 
-            this.xRightSideAxis = new LinearAxis
+            this.xLeftSideAxis = new LinearAxis
             {
-                Key = "XRightSideAxis",
+                Key = "XLeftSideAxis",
                 Position = AxisPosition.Bottom,
                 StartPosition = 0.00,
                 EndPosition = 0.02,
@@ -334,9 +334,9 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
 
             // Occupies the rightmost strip, 0.98–1.0, where the trigger-level arrow points left
             // onto the plot.
-            this.xLeftSideAxis = new LinearAxis
+            this.xRightSideAxis = new LinearAxis
             {
-                Key = "XLeftSideAxis",
+                Key = "XRightSideAxis",
                 Position = AxisPosition.Bottom,
                 StartPosition = 0.98,
                 EndPosition = 1.0,
@@ -394,8 +394,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             this.PlotModel.Axes.Add(yDisplayAxis);
             this.PlotModel.Axes.Add(yTopSideAxis);
             this.PlotModel.Axes.Add(xDisplayAxis);
-            this.PlotModel.Axes.Add(xRightSideAxis);
             this.PlotModel.Axes.Add(xLeftSideAxis);
+            this.PlotModel.Axes.Add(xRightSideAxis);
             this.PlotModel.Axes.Add(xAxis);
 
             cursorX1 = new LineAnnotation 
@@ -405,7 +405,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                 Color = OxyColors.Gold, 
                 X = 0.2, StrokeThickness = 1.5 
             };
-            RegisterCusorMouseEvent(cursorX1, this.CursorX1MoveAction);
+            RegisterCursorMouseEvent(cursorX1, this.CursorX1MoveAction);
 
             cursorX2 = new LineAnnotation 
             { 
@@ -414,7 +414,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                 Color = OxyColors.Gold, 
                 X = 0.8, StrokeThickness = 1.5 
             };
-            RegisterCusorMouseEvent(cursorX2, this.CursorX2MoveAction);
+            RegisterCursorMouseEvent(cursorX2, this.CursorX2MoveAction);
 
             // The initial Y matches the 0.00001 inset that UpdateCursorY1 applies.
             cursorY1 = new LineAnnotation 
@@ -424,7 +424,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                 Color = OxyColors.Gold, 
                 Y = 0.00001, StrokeThickness = 1.5 
             };
-            RegisterCusorMouseEvent(cursorY1, this.CursorY1MoveAction);
+            RegisterCursorMouseEvent(cursorY1, this.CursorY1MoveAction);
 
             cursorY2 = new LineAnnotation 
             { 
@@ -433,7 +433,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                 Color = OxyColors.Gold, 
                 Y = 0.00001, StrokeThickness = 1.5
             };
-            RegisterCusorMouseEvent(cursorY2, this.CursorY2MoveAction);
+            RegisterCursorMouseEvent(cursorY2, this.CursorY2MoveAction);
 
             cursorXt = new ArrowAnnotation 
             { 
@@ -445,7 +445,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
 
             cursorYt = new ArrowAnnotation
             {
-                XAxisKey = xLeftSideAxis.Key, YAxisKey = yDisplayAxis.Key,
+                XAxisKey = xRightSideAxis.Key, YAxisKey = yDisplayAxis.Key,
                 LineStyle = LineStyle.Solid, StrokeThickness = 2, HeadWidth=6, Color = OxyColors.White, 
                 EndPoint = new DataPoint(0, 0.5) ,ArrowDirection = new ScreenVector(-1, 0)
             };
@@ -465,7 +465,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
         /// MouseUp to this line, so other buttons drag nothing. The thickness is doubled on press
         /// and halved on release, and the two must stay paired or the line drifts in width.
         /// </summary>
-        private static void RegisterCusorMouseEvent(LineAnnotation line, Action<DataPoint> moveAction)
+        private static void RegisterCursorMouseEvent(LineAnnotation line, Action<DataPoint> moveAction)
         {
             line.MouseDown += (sender, e) =>
             {
@@ -700,21 +700,21 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
         /// </summary>
         public void UpdateCursorYt()
         {
-            var xt = model.Settings.Trigger.Level;
+            var level = model.Settings.Trigger.Level;
             var index = model.Settings.Trigger.Source;
 
             if(index < PlotModel.Series.Count)
             {
                 var series = PlotModel.Series[index] as LineSeries;
                 this.cursorYt.YAxisKey = series.YAxisKey;
-                this.cursorYt.EndPoint = new DataPoint(0.0, xt);
+                this.cursorYt.EndPoint = new DataPoint(0.0, level);
                 this.cursorYt.Color = series.ActualColor;
                 this.cursorXt.Color = series.ActualColor;
             }
             else
             {
                 this.cursorYt.YAxisKey = this.yDisplayAxis.Key;
-                this.cursorYt.EndPoint = new DataPoint(0.0, xt);
+                this.cursorYt.EndPoint = new DataPoint(0.0, level);
                 this.cursorYt.Color = OxyColors.White;
                 this.cursorXt.Color = OxyColors.White;
             }
@@ -723,16 +723,16 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
         }
 
         /// <summary>
-        /// Measurement channels take BufferdSettings, matching the captured data, while math
+        /// Measurement channels take BufferedSettings, matching the captured data, while math
         /// channels take the current Settings. The count is the smallest of the three lists, so a
         /// length mismatch leaves extra series untouched rather than overrunning.
         /// </summary>
         public void UpdateChartData()
         {
             var allWaveData = model.WaveData.Concat(this.math.MathData).ToList();
-            var allDisplaySettingChannels = model.BufferdSettings.Channels.Concat(this.model.Settings.Math.Channels).ToList();
+            var allDisplaySettingChannels = model.BufferedSettings.Channels.Concat(this.model.Settings.Math.Channels).ToList();
 
-            var measurementCount = this.model.BufferdSettings.Channels.Count;
+            var measurementCount = this.model.BufferedSettings.Channels.Count;
 
             var count = Math.Min(Math.Min(allWaveData.Count, PlotModel.Series.Count), allDisplaySettingChannels.Count);
             for (var index = 0; index < count; index++)
@@ -742,7 +742,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                 var channel = allDisplaySettingChannels[index];
 
                 series.PointsSource = data;
-                series.PointsSourceTickX = this.model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+                series.PointsSourceTickX = this.model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
                 series.PointsRingIndex = this.model.WaveDataRingIndex;
 
                 series.Title = index < measurementCount
@@ -763,8 +763,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
         /// </summary>
         private void UpdateDataLengthSeconds()
         {
-            var recordLength = model.BufferdSettings.Time.RecordLength;
-            var samplingPeriod = model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+            var recordLength = model.BufferedSettings.Time.RecordLength;
+            var samplingPeriod = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
 
             this.DataLengthSeconds = (recordLength - 1) * samplingPeriod;
             this.UpdateXAxisRange();
@@ -788,7 +788,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             // The filter is widened by one sample period so the point just outside each edge is
             // kept, letting the trace run to the border instead of stopping at the last inside
             // sample.
-            var epsilon = model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+            var epsilon = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
             this.xAxis.FilterMinValue = this.xAxis.Minimum - epsilon;
             this.xAxis.FilterMaxValue = this.xAxis.Maximum + epsilon;
 
@@ -830,14 +830,14 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
 
         public void UpdateChartTopText()
         {
-            var samplingPeriod = model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+            var samplingPeriod = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
             // A tenth of the window is one division. A 2.5 ms window gives 250 µs/div.
             var xRange = (this.xAxis.Maximum - this.xAxis.Minimum) * 0.1;
 
             this.ChartTopText = string.Format(
                 "{0}s/div, {1}s/S, {2}",
-                !double.IsNaN(xRange) ? EnginearingNotation.ToString(xRange) : "---",
-                EnginearingNotation.ToString(samplingPeriod),
+                !double.IsNaN(xRange) ? EngineeringNotation.ToString(xRange) : "---",
+                EngineeringNotation.ToString(samplingPeriod),
                 GetStatusString(model.RunStatus));
         }
 
@@ -852,10 +852,10 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
 
             this.ChartBottomText = string.Format(
                 "X1={0}s, X2={1}s, dX={2}s, 1/dX={3}Hz",
-                !double.IsNaN(x1) ? EnginearingNotation.ToString(x1) : "---",
-                !double.IsNaN(x2) ? EnginearingNotation.ToString(x2) : "---",
-                !double.IsNaN(dx) ? EnginearingNotation.ToString(dx) : "---",
-                !double.IsNaN(dx) ? EnginearingNotation.ToString(1 / dx) : "---");
+                !double.IsNaN(x1) ? EngineeringNotation.ToString(x1) : "---",
+                !double.IsNaN(x2) ? EngineeringNotation.ToString(x2) : "---",
+                !double.IsNaN(dx) ? EngineeringNotation.ToString(dx) : "---",
+                !double.IsNaN(dx) ? EngineeringNotation.ToString(1 / dx) : "---");
         }
 
         /// <summary>
@@ -865,7 +865,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
         /// </summary>
         private int GetCursorXIndex(double xPosition)
         {
-            var recordLength = this.model.BufferdSettings.Time.RecordLength;
+            var recordLength = this.model.BufferedSettings.Time.RecordLength;
             var index = (int)Math.Round(xPosition * (recordLength - 1));
 
             index += this.model.WaveDataRingIndex;

@@ -31,7 +31,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
 
         #endregion
         
-        #region Propertis
+        #region Properties
 
         public PlotModel PlotModel
         {
@@ -144,7 +144,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             int sourceChannel = this.model.Settings.Fft.Source;
             ScopeFftVerticalScale verticalScale = this.model.Settings.Fft.VerticalScale;
             var channelSettings = this.model.Settings.Channels;
-            var bufferedChannelSettings = this.model.BufferdSettings.Channels;
+            var bufferedChannelSettings = this.model.BufferedSettings.Channels;
 
             // Both the live and the buffered channel lists are indexed by the same source number.
             // If either list is too short, nothing is updated and the chart keeps its previous
@@ -155,10 +155,10 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                 var settings = channelSettings[sourceChannel];
                 var bufferedSettings = bufferedChannelSettings[sourceChannel];
                 var magnitudeList = this.fft.MagnitudeData;
-                double frequncyResolution = this.fft.FrequencyResolution;
+                double frequencyResolution = this.fft.FrequencyResolution;
 
                 this.series.PointsSource = magnitudeList;
-                this.series.PointsSourceTickX = frequncyResolution;
+                this.series.PointsSourceTickX = frequencyResolution;
                 // The displayed channel number is one-based while the source index is zero-based.
                 // The name comes from the buffered settings, but the colour comes from the live
                 // settings.
@@ -171,7 +171,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                     // Stretches the last bin's frequency by 1 %, so the final point sits inside
                     // the plot rather than on its right edge. Example: resolution 10 Hz and 101
                     // points give 10 * 100 * 1.01 = 1010 Hz.
-                    this.xAxis.Maximum = frequncyResolution * (magnitudeList.Count - 1) * 1.01;
+                    this.xAxis.Maximum = frequencyResolution * (magnitudeList.Count - 1) * 1.01;
                     // Absolute limits copy the fitted range, so panning and zooming stay inside 0
                     // .. last frequency.
                     this.xAxis.AbsoluteMaximum = this.xAxis.Maximum;
@@ -262,7 +262,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
 
         #region Statics
 
-        #region ColorTtranslations
+        #region ColorTranslations
 
         /// <summary>
         /// Wpf Color structure を OxyColor に変換する

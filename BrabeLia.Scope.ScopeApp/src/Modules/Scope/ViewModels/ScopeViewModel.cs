@@ -185,9 +185,9 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             set
             {
                 double zoomLengthSeconds = 0.1 * ZoomChart.DataLengthSeconds;
-                double samplingPeriodSeconds = model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+                double samplingPeriodSeconds = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
                 // The magnification ranges from 1 up to the point where one zoom division spans
-                // one sample period. The period comes from BufferdSettings, not the live Settings.
+                // one sample period. The period comes from BufferedSettings, not the live Settings.
                 // Example: 1 s of data at 1 ms gives a zoom length of 0.1 s, so the maximum
                 // magnification is 100.
                 double zoomMagnification = Math.Min(Math.Max(value, 1), zoomLengthSeconds / samplingPeriodSeconds);
@@ -828,10 +828,10 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             {
                 // The empty entry always comes first. It is followed by readable variables of the
                 // types the CPU supports, sorted by name.
-                ScopeExtendedVariableInfo[] pse = new[] { CommonSettings.EmptyVariableInfo };
+                ScopeExtendedVariableInfo[] emptyEntry = new[] { CommonSettings.EmptyVariableInfo };
                 List<ScopeExtendedVariableInfo> infos = model.Host.CommonSettings.VariableInfos;
                 VariableInfos = new ObservableCollection<ScopeExtendedVariableInfo>(
-                    pse.Concat(infos
+                    emptyEntry.Concat(infos
                     .Where(i => i.Readable && model.Host.CpuInfo.SupportedWaveDataTypes
                         .Contains(i.ActualType))
                     .OrderBy(i => i.ActualName)));

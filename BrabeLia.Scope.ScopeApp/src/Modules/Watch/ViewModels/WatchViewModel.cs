@@ -337,7 +337,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
         private void ExecuteSetChannelsFormatToBinaryCommand(IEnumerable channels)
         {
             foreach (WatchChannel c in channels)
-                if (IsFormatableChannel(c))
+                if (IsFormattableChannel(c))
                     c.Format = WatchValueFormat.Binary;
         }
 
@@ -346,7 +346,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
             // Enabled when at least one selected channel can be formatted. An empty selection
             // makes All return true, so the command is disabled. A selection of only Float or
             // empty rows is also disabled.
-            return channels != null && !channels.Cast<WatchChannel>().All(c => !IsFormatableChannel(c));
+            return channels != null && !channels.Cast<WatchChannel>().All(c => !IsFormattableChannel(c));
         }
 
         public RelayCommand<IEnumerable> SetChannelsFormatToHexadecimalCommand
@@ -362,13 +362,13 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
         private void ExecuteSetChannelsFormatToHexadecimalCommand(IEnumerable channels)
         {
             foreach (WatchChannel c in channels)
-                if (IsFormatableChannel(c))
+                if (IsFormattableChannel(c))
                     c.Format = WatchValueFormat.Hexadecimal;
         }
 
         private bool CanExecuteSetChannelsFormatToHexadecimalCommand(IEnumerable channels)
         {
-            return channels != null && !channels.Cast<WatchChannel>().All(c => !IsFormatableChannel(c));
+            return channels != null && !channels.Cast<WatchChannel>().All(c => !IsFormattableChannel(c));
         }
 
         #endregion
@@ -541,7 +541,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
         /// Excludes null, the shared empty entry (compared by reference) and Float variables. These
         /// keep their current format under Binary or Hexadecimal.
         /// </summary>
-        private static bool IsFormatableChannel(WatchChannel channel)
+        private static bool IsFormattableChannel(WatchChannel channel)
         {
             return channel != null
                    && channel.VariableInfo != CommonSettings.EmptyVariableInfo

@@ -21,7 +21,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
         /// <summary>
         /// 窓関数のキャッシュを取得します。
         /// </summary>
-        private WindowCache windowChache = null;
+        private WindowCache windowCache = null;
 
         /// <summary>
         /// FFT演算により得られる周波数に対する振幅の値のリスト。
@@ -57,7 +57,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
                 var data = dataset[source] as IEnumerable<double>;
                 int dataCount = dataset[source].Count;
                 int ringIndex = model.WaveDataRingIndex;
-                double sampleInterval = model.BufferdSettings.Time.SamplingPeriodMicrosecond * 1e-6;
+                double sampleInterval = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
 
                 // Ringbuffer reordering
                 data = data.Skip(ringIndex).Concat(data.Take(ringIndex));
@@ -68,11 +68,11 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
                 // Windowing
                 data = WindowingData(data, dataCount);
 
-                // FFT scailing factor
-                double scailingFactor = 2.0 / dataCount;
+                // FFT scaling factor
+                double scalingFactor = 2.0 / dataCount;
 
                 // FFT apply
-                var spectrum = data.Select(v => new Complex(v * scailingFactor, 0)).ToArray();
+                var spectrum = data.Select(v => new Complex(v * scalingFactor, 0)).ToArray();
                 Fourier.Forward(spectrum, FourierOptions.NoScaling);
                 // DC has no mirrored negative-frequency half, so its doubled value is halved
                 // again.
@@ -180,20 +180,20 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
 
         private IEnumerable<double> WindowingData(IEnumerable<double> data, int dataCount)
         {
-            ScopeFftWindowType winodwType = model.Settings.Fft.WindowType;
-            if (winodwType == ScopeFftWindowType.Rectangular)
+            ScopeFftWindowType windowType = model.Settings.Fft.WindowType;
+            if (windowType == ScopeFftWindowType.Rectangular)
                 return data; // No windowing
 
-            WindowCache chache = windowChache;
+            WindowCache cache = windowCache;
             double[] window;
             // The cache is reused only when both the window type and the length match.
-            if (chache != null && windowChache.WindowType == winodwType && chache.Window.Length == dataCount)
+            if (cache != null && windowCache.WindowType == windowType && cache.Window.Length == dataCount)
             {
-                window = windowChache.Window;
+                window = windowCache.Window;
             }
             else
             {
-                switch (winodwType)
+                switch (windowType)
                 {
                     case ScopeFftWindowType.Hann:
                         window = MathNet.Numerics.Window.Hann(dataCount);
@@ -216,8 +216,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
                     window[i] *= scaling; // rectangular factor is 1.0
                 }
 
-                chache = new WindowCache(winodwType, window);
-                windowChache = chache;
+                cache = new WindowCache(windowType, window);
+                windowCache = cache;
             }
 
             // Applies when dataCount matches the sequence length; ClipData keeps the two in step.

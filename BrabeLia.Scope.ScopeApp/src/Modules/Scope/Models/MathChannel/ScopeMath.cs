@@ -37,7 +37,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.MathChannel
         /// </summary>
         public void UpdateMathData()
         {
-            MathData = ScopeMathCalculator.Calc(model.Settings.Math.Channels.Select(c => c.VariableInfo.Name), model.WaveData, model.BufferdSettings.Time.RecordLength);
+            MathData = ScopeMathCalculator.Calc(model.Settings.Math.Channels.Select(c => c.VariableInfo.Name), model.WaveData, model.BufferedSettings.Time.RecordLength);
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.MathChannel
         public void UpdateMathData(int index)
         {
             // Requires MathData to have been built already with at least index+1 entries.
-            MathData[index] = ScopeMathCalculator.Calc(model.Settings.Math.Channels[index].VariableInfo.Name, model.WaveData, model.BufferdSettings.Time.RecordLength);
+            MathData[index] = ScopeMathCalculator.Calc(model.Settings.Math.Channels[index].VariableInfo.Name, model.WaveData, model.BufferedSettings.Time.RecordLength);
         }
     }
 }

@@ -6,7 +6,7 @@ namespace BrabeLia.Scope.Common
     /// <summary>
     /// SI接頭辞を用いた工学表記で、数値と文字列を相互変換するメソッド群。
     /// </summary>
-    static public class EnginearingNotation
+    static public class EngineeringNotation
     {
         #region ToString
         /// <summary>
@@ -25,7 +25,7 @@ namespace BrabeLia.Scope.Common
                 MetricPrefixes.Pico,
                 MetricPrefixes.Nano,
                 MetricPrefixes.Micro,
-                MetricPrefixes.Mili,
+                MetricPrefixes.Milli,
                 MetricPrefixes.None,
                 MetricPrefixes.Kilo,
                 MetricPrefixes.Mega,
@@ -110,7 +110,7 @@ namespace BrabeLia.Scope.Common
             //mantissa → 0.123
             var mantissa = value * System.Math.Pow(10, -exponent3);
 
-            //suffix = m or mili 等
+            //suffix = m or milli 等
             MetricPrefix prefix = prefixes.FirstOrDefault(p => p.Exponent == exponent3);
             // Floor rounds negative exponents down, which keeps the mantissa between 1 and 1000.
             // For 0.000123, exponent10 is -4, exponent3 is -6 and the mantissa is 123. Exponents
@@ -251,7 +251,7 @@ namespace BrabeLia.Scope.Common
             private static MetricPrefix none;
             private static MetricPrefix deci;
             private static MetricPrefix centi;
-            private static MetricPrefix mili;
+            private static MetricPrefix milli;
             private static MetricPrefix micro;
             private static MetricPrefix nano;
             private static MetricPrefix pico;
@@ -326,9 +326,9 @@ namespace BrabeLia.Scope.Common
             public static MetricPrefix Centi { get { return centi ?? (centi = new MetricPrefix("centi", "c", -2)); } }
 
             /// <summary>
-            /// ミリ (mili)
+            /// ミリ (milli)
             /// </summary>
-            public static MetricPrefix Mili { get { return mili ?? (mili = new MetricPrefix("mili", "m", -3)); } }
+            public static MetricPrefix Milli { get { return milli ?? (milli = new MetricPrefix("milli", "m", -3)); } }
 
             /// <summary>
             /// マイクロ (micro)
