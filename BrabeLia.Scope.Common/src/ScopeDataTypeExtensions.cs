@@ -77,15 +77,15 @@ namespace BrabeLia.Scope.Common
         /// </summary>
         private static readonly Func<double, double>[] RoundFuncs = new Func<double, double>[]
         {
-            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), 0x0), 0xff),
-            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), -128), 127),
-            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), 0x0), 0xffff),
-            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), -32768), 32767),
-            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), 0x0), 4294967295),
-            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), -2147483648), 2147483647),
+            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), byte.MinValue), byte.MaxValue),
+            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), sbyte.MinValue), sbyte.MaxValue),
+            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), ushort.MinValue), ushort.MaxValue),
+            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), short.MinValue), short.MaxValue),
+            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), uint.MinValue), uint.MaxValue),
+            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), int.MinValue), int.MaxValue),
             (value) => (float)value,
-            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), 0x0), 0xff),
-            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), 0x0), 0xff),
+            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), byte.MinValue), byte.MaxValue),
+            (value) => Math.Min(Math.Max(Math.Round(value, MidpointRounding.AwayFromZero), byte.MinValue), byte.MaxValue),
         };
 
         public static Type Type(this ScopeDataType type)

@@ -46,8 +46,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers {
                     if (BindingOperations.IsDataBound(visual, property)) {
                         // Data-bound values that are not a BindingExpression, such as a
                         // MultiBinding's, come out as null here.
-                        var bindingExpression = props.Current.Value as BindingExpression;
-                        yield return bindingExpression;
+                        yield return props.Current.Value as BindingExpression;
                     }
                 }
             }

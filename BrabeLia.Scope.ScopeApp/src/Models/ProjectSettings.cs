@@ -188,7 +188,7 @@ namespace BrabeLia.Scope.ScopeApp.Models
 
         public static ProjectSettings Load(string fileName)
         {
-            ProjectSettings setting = new ProjectSettings();
+            ProjectSettings setting;
             XmlSerializer serializer = new XmlSerializer(typeof(ProjectSettings), ModuleSettingsTypes);
             using (StreamReader sr = new StreamReader(fileName))
             {

@@ -823,8 +823,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         private static string GetStatusString(ScopeRunStatus status)
         {
             // Statuses without an entry in the table show their enum name.
-            var str = runStatusStrings.ContainsKey(status) ? runStatusStrings[status] : status.ToString();
-            return str;
+            return runStatusStrings.ContainsKey(status) ? runStatusStrings[status] : status.ToString();
         }
 
         public void UpdateChartTopText()
@@ -872,8 +871,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                 var axis = (series as DataPointSeries).YAxis;
                 // This maps the 0..1 fraction onto each channel's own range. For example, position
                 // 0.25 on a -10..10 axis reads -5.
-                double cursorY1Value = CursorY1Position * (axis.Maximum - axis.Minimum) + axis.Minimum;
-                return cursorY1Value;
+                return CursorY1Position * (axis.Maximum - axis.Minimum) + axis.Minimum;
             });
         }
 
@@ -882,8 +880,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
             return PlotModel.Series.Select(series =>
             {
                 var axis = (series as DataPointSeries).YAxis;
-                double cursorY2Value = CursorY2Position * (axis.Maximum - axis.Minimum) + axis.Minimum;
-                return cursorY2Value;
+                return CursorY2Position * (axis.Maximum - axis.Minimum) + axis.Minimum;
             });
         }
     }

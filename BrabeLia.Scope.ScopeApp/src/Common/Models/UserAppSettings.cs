@@ -120,7 +120,7 @@ namespace BrabeLia.Scope.ScopeApp.Common.Models
 
 		public static UserAppSettings Load(string fileName)
 		{
-			UserAppSettings setting = new();
+			UserAppSettings setting;
 			XmlSerializer xs = new(typeof(UserAppSettings), ModuleSettingsTypes);
 			using (StreamReader reader = new(fileName))
 			{

@@ -116,7 +116,7 @@ namespace BrabeLia.Scope.ScopeApp.Models.Host
 
 		public static ProjectSettings Load(string fileName)
 		{
-			ProjectSettings setting = new();
+			ProjectSettings setting;
 			XmlSerializer xs = new(typeof(ProjectSettings));
 			using (StreamReader reader = new(fileName))
 			{

@@ -140,8 +140,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
                 }
             }
 
-            ScopeWaveData result = new ScopeWaveData(settings, waveData);
-            return result;
+            return new ScopeWaveData(settings, waveData);
         }
     }
 }

@@ -823,9 +823,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
         private static string GetStatusString(ScopeRunStatus status)
         {
             // A status without an entry falls back to its enum name.
-            var ret = runStatusStrings.ContainsKey(status) ? runStatusStrings[status] : status.ToString();
-
-            return ret;
+            return runStatusStrings.ContainsKey(status) ? runStatusStrings[status] : status.ToString();
         }
 
         public void UpdateChartTopText()

@@ -16,8 +16,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
     {
         #region Fields
 
-        private BrabeLia.Scope.ScopeApp.Modules.Scope.Models.ScopeModel model;
-        private BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft.ScopeFft fft;
+        private ScopeModel model;
+        private ScopeFft fft;
 
         private PlotModel plotModel;
         private string chartTopText;
@@ -59,7 +59,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
         /// Both axes and the series are built before InitializePlot adds them to the plot model.
         /// Only UpdateChartData fills in data and axis ranges.
         /// </summary>
-        public ScopeFftChartViewModel(ScopeModel model, BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft.ScopeFft fft)
+        public ScopeFftChartViewModel(ScopeModel model, ScopeFft fft)
         {
             this.plotModel = new PlotModel();
             this.chartTopText = string.Empty;
@@ -183,7 +183,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
                     // A range below this tiny threshold counts as flat data. Falling back to a
                     // range of 1 keeps the axis from collapsing to zero height when every
                     // magnitude is equal.
-                    if (range < 4.94e-322)
+                    if (range < 100 * double.Epsilon)
                     {
                         range = 1.0;
                     }

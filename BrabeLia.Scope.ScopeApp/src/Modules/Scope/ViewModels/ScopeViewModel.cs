@@ -1045,8 +1045,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             while (channelValueEnumerator.MoveNext() && cursorX1ValuesEnumerator.MoveNext())
             {
                 var channelValue = channelValueEnumerator.Current;
-                var cursorX1Value = cursorX1ValuesEnumerator.Current;
-                channelValue.CursorX1 = cursorX1Value;
+                channelValue.CursorX1 = cursorX1ValuesEnumerator.Current;
             }
             UpdateChartBottomText();
         }
@@ -1057,8 +1056,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             while (channelValueEnumerator.MoveNext() && cursorX2ValuesEnumerator.MoveNext())
             {
                 var channelValue = channelValueEnumerator.Current;
-                var cursorX2Value = cursorX2ValuesEnumerator.Current;
-                channelValue.CursorX2 = cursorX2Value;
+                channelValue.CursorX2 = cursorX2ValuesEnumerator.Current;
             }
             UpdateChartBottomText();
         }
@@ -1070,8 +1068,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             while (channelValueEnumerator.MoveNext() && cursorY1ValuesEnumerator.MoveNext())
             {
                 var channelValue = channelValueEnumerator.Current;
-                var cursorY1Value = cursorY1ValuesEnumerator.Current;
-                channelValue.CursorY1 = cursorY1Value;
+                channelValue.CursorY1 = cursorY1ValuesEnumerator.Current;
             }
         }
         private void UpdateChannelY2Values()
@@ -1081,8 +1078,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
             while (channelValueEnumerator.MoveNext() && cursorY2ValuesEnumerator.MoveNext())
             {
                 var channelValue = channelValueEnumerator.Current;
-                var cursorY2Value = cursorY2ValuesEnumerator.Current;
-                channelValue.CursorY2 = cursorY2Value;
+                channelValue.CursorY2 = cursorY2ValuesEnumerator.Current;
             }
         }
 

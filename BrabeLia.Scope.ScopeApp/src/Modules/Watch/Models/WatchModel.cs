@@ -166,10 +166,6 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.Models
         {
           Settings.Channels.AddRange(Enumerable.Range(0, newChannelCount - Settings.Channels.Count).Select(_ => new WatchChannel(CommonSettings.EmptyVariableInfo)));
         }
-        else
-        {
-          // pass
-        }
       }
     }
     #endregion

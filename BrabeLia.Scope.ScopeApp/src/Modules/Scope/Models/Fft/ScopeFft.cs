@@ -54,7 +54,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
             // resolution 1.0.
             if (model.Settings.Fft.IsEnabled && source < dataset.Count && dataset[source].Count > 0)
             {
-                var data = dataset[source] as IEnumerable<double>;
+                IEnumerable<double> data = dataset[source];
                 int dataCount = dataset[source].Count;
                 int ringIndex = model.WaveDataRingIndex;
                 double sampleInterval = model.BufferedSettings.Time.SamplingPeriodMicrosecond * 1e-6;
@@ -255,7 +255,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
                     return v => 20 * Math.Log10(v); // 20 * log10(v)
                 case ScopeFftVerticalScale.Rms:
                 default:
-                    return v => (v); // v = Vpeak
+                    return v => v; // already RMS
             }
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Media.Media3D;
 using System.Xml.Serialization;
 
 namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft

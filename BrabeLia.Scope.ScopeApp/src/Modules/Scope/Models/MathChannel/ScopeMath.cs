@@ -2,7 +2,6 @@ using BrabeLia.Scope.ScopeApp.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Media.Media3D;
 using System.Xml.Serialization;
 
 namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.MathChannel

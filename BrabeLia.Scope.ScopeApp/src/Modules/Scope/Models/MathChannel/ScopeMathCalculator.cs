@@ -100,7 +100,7 @@ Examples:
                 func = Engine.Build(formula);
 
                 // ダミー演算で式に誤りがないかチェック
-                var calctest = func(variables).ToString();
+                func(variables);
             }
             catch
             {

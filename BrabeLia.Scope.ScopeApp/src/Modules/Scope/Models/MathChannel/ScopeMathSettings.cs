@@ -1,7 +1,6 @@
 using BrabeLia.Scope.ScopeApp.Models;
 using System;
 using System.Collections.Generic;
-using System.Windows.Media.Media3D;
 using System.Xml.Serialization;
 
 namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.MathChannel
