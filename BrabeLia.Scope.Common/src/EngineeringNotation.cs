@@ -100,14 +100,14 @@ namespace BrabeLia.Scope.Common
                 return value.ToString(fm, provider);
             }
 
-            //0.123ms
+            //0.000123 (0.123ms)
             //exponent10 → 10を底とする指数
             int exponent10 = (int)System.Math.Floor(System.Math.Log10(valueAbs));
 
-            //exponent3 → E-3          
+            //exponent3 → E-6          
             int exponent3 = (int)System.Math.Floor(exponent10 / 3.0) * 3;
 
-            //mantissa → 0.123
+            //mantissa → 123
             var mantissa = value * System.Math.Pow(10, -exponent3);
 
             //suffix = m or milli 等

@@ -153,7 +153,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers {
                 }
             }
 
-            // if no swaps occured, theres nothing more to do
+            // if no swaps occurred, there's nothing more to do
             if (swapped) {
                 // A snapshot exists only for a notifying source, so re-adding it is enough.
                 // Otherwise the grid never saw the swaps and must refresh.
@@ -237,7 +237,7 @@ namespace BrabeLia.Scope.ScopeApp.Helpers {
                 }
             }
 
-            // if no swaps occured, theres nothing more to do
+            // if no swaps occurred, there's nothing more to do
             if (swapped) {
                 if (selectedItems != null) {
                     dataGrid.SelectedItems.Clear();

@@ -90,7 +90,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         }
 
         /// <summary>
-        /// ViewModel の後終了処理を行います。
+        /// ViewModel の終了処理を行います。
         /// </summary>
         ~MainWindowViewModel()
         {
@@ -715,7 +715,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
         private RelayCommand updateVariablesCommand;
 
         /// <summary>
-        /// ReloadVariables コマンドを取得します。
+        /// UpdateVariables コマンドを取得します。
         /// </summary>
         public RelayCommand UpdateVariablesCommand
         {
@@ -801,7 +801,7 @@ namespace BrabeLia.Scope.ScopeApp.ViewModels
                     // ポート名を取得
                     var list = new List<string>(ScopeBox.GetPortNames());
 
-                    // 空白データを１番先頭に插入
+                    // 空白データを１番先頭に挿入
                     list.Insert(0, string.Empty);
 
                     // ポート名を更新

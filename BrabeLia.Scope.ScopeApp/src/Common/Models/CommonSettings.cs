@@ -44,7 +44,7 @@ namespace BrabeLia.Scope.ScopeApp.Common.Models
         public CommunicationSettings Communication { get; set; }
 
         /// <summary>
-        /// cpuinfo.jsonによって設定された変数情報に関する設定
+        /// 変数情報ファイル(CSV)によって設定された変数情報に関する設定
         /// </summary>
         public VariableInfoFileSettings VariableInfoFile { get; set; }
 

@@ -24,7 +24,7 @@ namespace BrabeLia.Scope.ScopeApp.Common.Models
         // ----
 
         /// <summary>
-        /// スコープ・ボックスとのシリアル通信設定
+        /// スコープ・ボックスのベースクロック [Hz]
         /// </summary>
         [XmlAttribute]
         public int ScopeBaseClock { get; set; }

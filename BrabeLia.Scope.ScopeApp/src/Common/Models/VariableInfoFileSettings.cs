@@ -4,7 +4,7 @@ namespace BrabeLia.Scope.ScopeApp.Common.Models
     using System.Xml.Serialization;
 
     /// <summary>
-    /// cpuinfo.jsonに格納されている変数仕様に関する設定
+    /// 変数情報ファイル(CSV)に格納されている変数仕様に関する設定
     /// </summary>
     [Serializable]
     public class VariableInfoFileSettings
@@ -24,13 +24,13 @@ namespace BrabeLia.Scope.ScopeApp.Common.Models
         // ----
 
         /// <summary>
-        /// cpuinfo.jsonを読み込んだ場合のXML形式でのファイルパス
+        /// 読み込んだ変数情報ファイル(CSV)のファイルパス
         /// </summary>
         [XmlAttribute]
         public string Path { get; set; }
 
         /// <summary>
-        /// cpuinfo.jsonを読み込んだ場合の読み込み時間
+        /// 読み込んだ変数情報ファイル(CSV)の更新時刻
         /// </summary>
         [XmlAttribute]
         public DateTime Timestamp { get; set; }

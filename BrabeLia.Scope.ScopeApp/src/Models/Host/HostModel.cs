@@ -60,7 +60,7 @@ namespace BrabeLia.Scope.ScopeApp.Models.Host
         public BrabeLia.Scope.Devices.ScopeBox.ScopeBox ScopeBox { get; private set; }
 
         /// <summary>
-        /// cpuinfo.jsonの内容
+        /// スコープ・ボックスから読み出したCPU情報
         /// </summary>
         public CpuInfo CpuInfo { get; private set; }
 

@@ -137,7 +137,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Controls
         }
 
         /// <summary>
-        ///     Gets or sets the the point ring index.
+        ///     Gets or sets the point ring index.
         /// </summary>
         /// <value>
         ///     The Index in <see cref="PointsSource" /> where
@@ -260,8 +260,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Controls
 
                 var visibleSource = ringSource.Skip(clipStartIndex).Take(clipInsideCount);
                 var clipWidth = GetClippingRect().Width;
-                // Integer division, so a fraction is dropped. For example, 10000 visible samples
-                // over 500 pixels gives 20.
+                // Truncated to whole samples, so a fraction is dropped. For example, 10000
+                // visible samples over 500 pixels gives 20.
                 var pointsPerPixel = (int)(clipInsideCount / clipWidth);
 
                 var isClippingParametersChanged =
@@ -412,8 +412,8 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Controls
                     // the shape of the span. Either one is skipped when it falls on the span's
                     // first or last sample, which is emitted anyway. Each span gives 2 to 4
                     // points. For example, a span of 3, 1, 5, 2 gives 3, 1, 5, 2, and a span of 3,
-                    // 5, 1, 2 gives 3, 5, 1, 2. With equal indices (both 0, a flat or
-                    // falling-start span) only the first and last samples are emitted.
+                    // 5, 1, 2 gives 3, 5, 1, 2. With equal indices (both 0, a flat span) only the
+                    // first and last samples are emitted.
                     if (minLocalI < maxLocalI)
                     {
                         // Data point that represents minimum.

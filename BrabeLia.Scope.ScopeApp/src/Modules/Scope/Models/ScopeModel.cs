@@ -454,8 +454,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models {
         }
 
         /// <summary>
-        /// Writes settings XML to path and samples to path + ".csv". Snapshots both buffers first
-        /// so one capture is saved even if another is published meanwhile.
+        /// Writes settings XML to path and samples to path + ".csv".
         /// </summary>
         public void SaveWaveData(string path) {
             ScopeWaveData.Save(path, new ScopeWaveData(BufferedSettings, WaveData));

@@ -17,8 +17,6 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
             // Defaults apply to new instances; XmlSerializer also runs this constructor, so
             // attributes missing from a saved file keep these values.
             SamplingPeriodMicrosecond = 100;
-            // Only the period is described as manual-mode-specific; the length default applies in
-            // every mode.
             RecordLength = 101;
         }
 
@@ -29,7 +27,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
         public ScopeTimeMode Mode { get; set; }
 
         /// <summary>
-        ///     Gets or sets the sampling period in microseconds in manual mode
+        ///     Gets or sets the sampling period in microseconds
         /// </summary>
         [XmlAttribute]
         public int SamplingPeriodMicrosecond { get; set; }

@@ -31,8 +31,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models
         /// </summary>
         public ScopeZoomSettings()
         {
-            // Default zoom is 2x centred at 0.5, which suggests Position is a fraction of the time
-            // range, 0 to 1.
+            // Default zoom is 2x centred at 0.5; Position is a fraction of the time range, 0 to 1.
             this.Magnification = 2;
             this.Position = 0.5;
         }

@@ -3,7 +3,7 @@ using GalaSoft.MvvmLight;
 namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
 {
     /// <summary>
-    /// Klasa reprezentująca wartości bieżącego widoczego zakresu wyświetlacza oscyloskopowego na kanale.
+    /// Klasa reprezentująca wartości bieżącego widocznego zakresu wyświetlacza oscyloskopowego na kanale.
     /// </summary>
     public class ScopeValueViewModel : ViewModelBase
     {

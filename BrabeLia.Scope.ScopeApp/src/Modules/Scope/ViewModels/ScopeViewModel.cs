@@ -167,7 +167,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
         {
             get
             {
-                // The zoom view is one tenth of the data length divided by the magnification. Its
+                // One zoom division is one tenth of the data length divided by the magnification. Its
                 // getter and setter must use the same 0.1 factor so they stay inverses.
                 var zoomLengthSeconds = 0.1 * ZoomChart.DataLengthSeconds;
                 return zoomLengthSeconds / ZoomChart.ZoomMagnification;

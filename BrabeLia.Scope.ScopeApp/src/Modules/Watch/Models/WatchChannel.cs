@@ -97,7 +97,6 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.Models
                             Format = WatchValueFormat.Decimal;
                         }
                     }
-                    //other
                     RaisePropertyChanged(() => VariableName);
                     RaisePropertyChanged(() => IsSelectedToRead);
                     RaisePropertyChanged(() => ReadRawValue);

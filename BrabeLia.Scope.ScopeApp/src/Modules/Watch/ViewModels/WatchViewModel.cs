@@ -403,7 +403,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
 
         #endregion
 
-        #region MarkChannelsToRead command
+        #region MarkChannelsAsRead command
 
         public RelayCommand<IEnumerable> MarkChannelsAsReadCommand
         {
@@ -430,7 +430,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
 
         #endregion
 
-        #region UnmarkChannelsToRead command
+        #region UnmarkChannelsAsRead command
 
         public RelayCommand<IEnumerable> UnmarkChannelsAsReadCommand
         {
@@ -455,7 +455,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
 
         #endregion
 
-        #region MarkChannelsToWrite command
+        #region MarkChannelsAsWrite command
 
         public RelayCommand<IEnumerable> MarkChannelsAsWriteCommand
         {
@@ -482,7 +482,7 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Watch.ViewModels
 
         #endregion
 
-        #region UnmarkChannelsToWrite command
+        #region UnmarkChannelsAsWrite command
 
         public RelayCommand<IEnumerable> UnmarkChannelsAsWriteCommand
         {

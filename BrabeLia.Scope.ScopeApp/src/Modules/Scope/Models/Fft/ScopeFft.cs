@@ -9,7 +9,7 @@ using System.Xml.Serialization;
 namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
 {
     /// <summary>
-    /// FFT演算に関する設定を提供します。
+    /// FFT演算を行います。
     /// </summary>
     public class ScopeFft
     {

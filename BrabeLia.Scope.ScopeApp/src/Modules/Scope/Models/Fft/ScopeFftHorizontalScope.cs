@@ -3,16 +3,15 @@ namespace BrabeLia.Scope.ScopeApp.Modules.Scope.Models.Fft
     public enum ScopeFftHorizontalScope
     {
         /// <summary>
-        /// Span between 0 Hz and max frequency.
+        /// The whole record.
         /// </summary>
         All = 0,
         /// <summary>
-        /// Span limited to the zoomed region of the spectrum view; value 1 sits between All and
-        /// CursorX.
+        /// The part of the record that the zoom chart shows.
         /// </summary>
         Zoom = 1,
         /// <summary>
-        /// Span between start and end frequency cursor.
+        /// The part of the record between the X cursors.
         /// </summary>
         CursorX = 2
     }

@@ -28,7 +28,7 @@ Examples:
   if(CH1>0,1,-1)";
 
         /// <summary>
-        /// Gets the helpe string for the formula.
+        /// Gets the help string for the formula.
         /// </summary>
         public static string Usage { get { return usage; } }
 
