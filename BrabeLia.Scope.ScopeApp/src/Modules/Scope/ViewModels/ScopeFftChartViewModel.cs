@@ -8,7 +8,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using OxyPlot;
 using OxyPlot.Axes;
-using Color = System.Windows.Media.Color;
 
 namespace BrabeLia.Scope.ScopeApp.Modules.Scope.ViewModels
 {
